@@ -1,0 +1,16 @@
+namespace DalraTra
+{
+    /// <summary>
+    /// Pairs a price peak index with the momentum peak index matched to it.
+    /// </summary>
+    internal class peakMatches
+    {
+        public int PricePeakIndex;
+        public int MomentumPeakIndex;
+        public peakMatches(int ppi, int mpi)
+        {
+            PricePeakIndex = ppi;
+            MomentumPeakIndex = mpi;
+        }
+    }
+}

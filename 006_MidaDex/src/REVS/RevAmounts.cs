@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+
+using DATABAR;
+
+namespace REVS
+{
+	/// <summary>
+	/// Keeps the bar series and computes, per bar, a gap-capped true-range style value, its NumBars
+	/// average and standard deviation. Bar numbers are 1-based; index is number minus one.
+	/// </summary>
+	class RevAmounts
+	{
+		private float prevLow;
+		private float prevHigh;
+		private float tempprevLow;
+		private float tempprevHigh;
+		private int prevDate;
+		private int tempprevDate;
+		private int numBars;
+		private int prevBarNum;
+		private bool intraday;
+		private bool d3NB;
+		
+		private System.Collections.Generic.List<DataBar> data = new System.Collections.Generic.List<DataBar>();
+		
+		private float GapDistanceMultiplier = 1.75f;
+		
+		public RevAmounts(int num, bool intra)
+		{
+			numBars = num;
+			intraday = intra;
+			prevLow = 0.0f;
+			prevHigh = 0.0f;
+			prevDate = 0;
+			tempprevLow = 0.0f;
+			tempprevHigh = 0.0f;
+			tempprevDate = 0;      
+			d3NB = false;
+			prevBarNum = 0;
+		}
+
+		~RevAmounts()
+		{
+			data = new List<DataBar>();//Reset the dataBase
+		}
+
+		/// <summary>
+		/// Stores a bar by number: same number as the last bar updates its prices, a higher number
+		/// appends, a lower one is ignored. Returns false only for a first bar that is not number 1
+		/// into an empty list.
+		/// </summary>
+		public bool loadData(float open, float high, float low, float close, int barNum, int date)
+		{
+			if ((barNum == 1) && (data.Count < 1))
+			{
+				data.Add(new DataBar(open, high, low, close, barNum, date));
+				return true;
+			}
+			else
+			{
+				if (data[data.Count - 1].BarNum == barNum)
+				{
+					if (data[data.Count - 1].Open != open)
+					{
+						data[data.Count - 1].Open = open;
+					}
+					if (data[data.Count - 1].High != high)
+					{
+						data[data.Count - 1].High = high;
+					}
+					if (data[data.Count - 1].Low != low)
+					{
+						data[data.Count - 1].Low = low;
+					}
+					if (data[data.Count - 1].Close != close)
+					{
+						data[data.Count - 1].Close = close;
+					}
+					return true;
+				}
+				else
+				{
+					if (data[data.Count - 1].BarNum < barNum)
+					{
+						data.Add(new DataBar(open, high, low, close, barNum, date));
+						return true;
+					}
+					else
+					{
+						if (data[data.Count - 1].BarNum > barNum)
+						{
+							return true;
+						}
+					}
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Computes the range stats for bar barNum and stores them on its DataBar. Returns true
+		/// only once there are more than NumBars and more than 5 bars.
+		/// </summary>
+		public bool krev(int barNum)
+		{
+			int i;
+			int curBarNum = (barNum - 1) - 1;
+			int prevCloseBarNum = ((barNum - 1) - 1) - 1;
+			int curAvBarNum = (barNum - 1);
+
+			float diffHL;
+			float average3day = 0.0f;
+			float stanDeviation = 0.0f;
+			bool set = false;
+			float low = 0.0f;
+			float high = 0.0f;
+
+			// Bar 1 has no previous bar, so nothing is computed.
+			if (curBarNum == -1) return false;
+
+			if ((barNum > 1) && (barNum > prevBarNum))
+			{
+				tempprevLow = data[barNum - 1 - 1].Low;
+				tempprevHigh = data[barNum - 1 - 1].High;
+			}
+
+			if ((barNum == 1) || (barNum == data[barNum - 1].BarNum))
+			{
+				prevLow = tempprevLow;
+				prevHigh = tempprevHigh;
+				prevDate = tempprevDate;
+			}
+			else
+			{
+				curBarNum--;
+				prevCloseBarNum--;
+				curAvBarNum--;
+			}
+
+			// From bar 3 on the range spans the previous bar's high/low, this bar's, and the close
+			// two bars back, so gaps between bars are included.
+			if (barNum > 2)
+			{
+				low = min3(prevLow, data[barNum - 1].Low, data[prevCloseBarNum].Close);
+				high = max3(prevHigh, data[barNum - 1].High, data[prevCloseBarNum].Close);
+			}
+			else
+			{
+				low = data[barNum - 1].Low;
+				high = data[barNum - 1].High;
+			}
+
+			diffHL = high - low;
+			if ((barNum > 5) && (barNum > numBars))
+			{
+				if (barNum > numBars)
+				{
+					set = true;
+				}
+				average3day = diffHL;
+				// The current range plus the NumBars-1 stored values before it give NumBars
+				// samples; e.g. NumBars 30 uses indices curAvBarNum-29 to curAvBarNum-1.
+				for (i = (curAvBarNum - (numBars - 1)); i < curAvBarNum; i++)
+				{
+					average3day = average3day + data[i].trd3;
+				}
+				average3day = average3day / numBars;
+				stanDeviation = (float)Math.Pow((diffHL - average3day), 2);
+				for (i = (curAvBarNum - (numBars - 1)); i < curAvBarNum; i++)
+				{
+					stanDeviation = stanDeviation + (float)Math.Pow((data[i].trd3 - average3day), 2);
+				}
+				// Population deviation: divides by NumBars, not NumBars-1.
+				stanDeviation = (float)Math.Sqrt(stanDeviation / numBars);
+			}
+
+			// Caps a gap: with a previous average of 10 the range is held to 17.5. A zero or
+			// negative average disables the cap.
+			if ((diffHL > ((data[curBarNum].atr3) * GapDistanceMultiplier)) && (data[curBarNum].atr3 > 0))
+			{
+				diffHL = ((data[curBarNum].atr3) * GapDistanceMultiplier);
+			}
+
+			data[barNum - 1].KRev_SET(diffHL, average3day, stanDeviation);
+
+			if (barNum == 1)
+			{
+				tempprevLow = data[barNum - 1].Low;
+				tempprevHigh = data[barNum - 1].High;
+			}
+
+			tempprevDate = data[barNum - 1].Date;
+			this.prevBarNum = barNum;
+
+			return set;
+		}
+
+		/// <summary>
+		/// Level = stored average plus value deviations; e.g. average 10, deviation 2, value 2.2
+		/// gives 14.4.
+		/// </summary>
+		public float getVal(float value, int barNum)
+		{
+			int i = barNum - 1;
+			float warn = data[i].atr3 + data[i].dtr3 * value;
+			return warn;
+		}
+		
+		#region Private Functions
+		private float min3(float a, float b, float c)
+		{
+			float temp = a;
+			if (b < a)
+			{
+				temp = b;
+			}
+			if (c < temp)
+			{
+				temp = c;
+			}
+			return temp;
+		}
+
+		private float max3(float a, float b, float c)
+		{
+			float temp = a;
+			if (b > a)
+			{
+				temp = b;
+			}
+			if (c > temp)
+			{
+				temp = c;
+			}
+			return temp;
+		}
+		#endregion
+	}
+}
