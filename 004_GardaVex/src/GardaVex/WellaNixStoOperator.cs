@@ -267,7 +267,7 @@ namespace GardaVex
 
                 // Recalculating the newest bar reuses its record and its PermSto bar number; a new
                 // bar gets the next position.
-                if (!state.BarsDateIndex.Exists(x => x.Date == barDate))
+                if (!state.BarsDateIndex.Exists(x => x.Date == barDate && x.MinuteIndex == (int)i_inputs[10].Last()))
                 {
                     state.BarsDateIndex.Add(new KPSDrawObjects(barDate, (int)i_inputs[10].Last()));
                 }

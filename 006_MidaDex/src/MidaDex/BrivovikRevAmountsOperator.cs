@@ -169,9 +169,9 @@ namespace MidaDex
 			{
 				barDate = new DateTime((int)year.Last(),(int)month.Last(),(int)day.Last(),(int)hour.Last(),(int)minute.Last(),0);
 				
-				// A repeat call for the same bar (a live update) reuses its entry; a new timestamp
+				// A repeat call for the same bar (a live update) reuses its entry; a new timestamp or index
 				// appends one.
-				if (! (state.BarsDateIndex.Exists(x => x.Date == barDate)))
+				if (! (state.BarsDateIndex.Exists(x => x.Date == barDate && x.MinuteIndex == (int)i_inputs[10].Last())))
 				{
 					state.BarsDateIndex.Add(new KRevDrawObjects(barDate, (int)i_inputs[10].Last()));
 				}

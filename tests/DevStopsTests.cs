@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Linq;
+using StudyRunner;
+using Xunit;
+
+namespace Tests
+{
+    public class DevStopsTests
+    {
+        [Fact]
+        public void StopsStepAwayFromPriceOnTheSideOppositeTheTrend()
+        {
+            var results = Runner.Run("KDevStops", Bars.Sample);
+            var closes = Bars.Sample.Select(b => b.Close).ToList();
+            int up = 0, down = 0;
+            for (int t = 60; t < results.Count; t++)
+            {
+                double fma = closes.Skip(t - 9).Take(10).Average(), sma = closes.Skip(t - 20).Take(21).Average();
+                if (Math.Abs(fma - sma) < 0.001) continue;
+                double[] stops = { results[t]["WarningStop"], results[t]["DevStop1"], results[t]["DevStop2"], results[t]["DevStop3"] };
+                if (fma > sma)
+                {
+                    up++;
+                    Assert.True(stops[0] > stops[1] && stops[1] > stops[2] && stops[2] > stops[3], "bar " + t);
+                }
+                else
+                {
+                    down++;
+                    Assert.True(stops[0] < stops[1] && stops[1] < stops[2] && stops[2] < stops[3], "bar " + t);
+                }
+            }
+            Assert.True(up > 20 && down > 20);
+        }
+
+        [Fact]
+        public void AGapBarsRangeIsCappedAtOneAndThreeQuartersTheAverage()
+        {
+            var stops = new STOPS.DevStops(5, 21, 10, false);
+            var bars = Bars.FromCloses(Enumerable.Repeat(100.0, 20).Append(110.0));
+            for (int i = 0; i < bars.Count; i++)
+            {
+                stops.loadData((float)bars[i].Open, (float)bars[i].High, (float)bars[i].Low, (float)bars[i].Close, i + 1, i + 1, bars[i].Date);
+                stops.kstop(i + 1);
+            }
+            Assert.Equal(stops.data[19].Satr3 * 1.75f, stops.data[20].Strd3, 4);
+        }
+
+        [Fact]
+        public void ASettingThatDoesNotParseStopsTheStudy()
+        {
+            var output = new StringWriter();
+            Console.SetOut(output);
+            Assert.Equal(1, Program.Main(new[] { "KDevStops", "bars.csv", "Dev1=abc" }));
+            Assert.Equal("Dev1 cannot be parsed", output.ToString().Trim());
+        }
+    }
+}
