@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace DATABAR
 {
@@ -39,6 +40,23 @@ namespace DATABAR
     public void KRev_SET(float trd3, float atr3, float dtr3)
     {
       this.trd3 = trd3; this.atr3 = atr3; this.dtr3 = dtr3;
+    }
+
+    /// <summary>
+    /// Stores a bar by number as the engines' loadData do: the same number as the last bar updates
+    /// its prices, a larger one appends, a smaller one is ignored.
+    /// </summary>
+    public static void loadData(List<DataBar> data, float open, float high, float low, float close, int barNum, int date, DateTime date2)
+    {
+      if (data.Count == 0 || data[data.Count - 1].BarNum < barNum)
+      {
+        data.Add(new DataBar(open, high, low, close, barNum, date, date2));
+      }
+      else if (data[data.Count - 1].BarNum == barNum)
+      {
+        var last = data[data.Count - 1];
+        last.Open = open; last.High = high; last.Low = low; last.Close = close;
+      }
     }
   }
 }
