@@ -1,5 +1,5 @@
 using System;
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using StudyRunner;
 using Xunit;
@@ -49,10 +49,8 @@ namespace Tests
         [Fact]
         public void ASettingThatDoesNotParseStopsTheStudy()
         {
-            var output = new StringWriter();
-            Console.SetOut(output);
-            Assert.Equal(1, Program.Main(new[] { "KDevStops", "bars.csv", "Dev1=abc" }));
-            Assert.Equal("Dev1 cannot be parsed", output.ToString().Trim());
+            var error = Assert.Throws<Exception>(() => Runner.Run("KDevStops", Bars.Sample, new Dictionary<string, string> { ["Dev1"] = "abc" }));
+            Assert.Equal("Dev1 cannot be parsed", error.Message);
         }
     }
 }

@@ -86,13 +86,13 @@ namespace StudyRunner
             foreach (var curve in study.Curves)
             {
                 var expression = curve.Output.Expression;
-                var suffix = expression.Substring(expression.LastIndexOf(')') + 1).Trim();
-                var call = Normalize(expression.Substring(0, expression.LastIndexOf(')') + 1));
-                if (!runs.ContainsKey(call))
-                    runs[call] = RunOperator(expression.Substring(0, expression.LastIndexOf(')') + 1), parameters, bars, results);
+                var call = expression.Substring(0, expression.LastIndexOf(')') + 1);
+                var suffix = expression.Substring(call.Length).Trim();
+                if (!runs.ContainsKey(Normalize(call)))
+                    runs[Normalize(call)] = RunOperator(call, parameters, bars, results);
                 int output = suffix.StartsWith(":curve", StringComparison.OrdinalIgnoreCase) ? int.Parse(suffix.Substring(6)) - 1 : 0;
                 for (int t = 0; t < bars.Count; t++)
-                    results[t].Curves.Add(new KeyValuePair<string, double>(curve.Name, runs[call][t][output]));
+                    results[t].Curves.Add(new KeyValuePair<string, double>(curve.Name, runs[Normalize(call)][t][output]));
             }
             return results;
         }
