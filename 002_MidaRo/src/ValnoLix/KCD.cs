@@ -70,13 +70,7 @@ namespace ValnoLix
         {
             HPeak = PeakOut = NegD = PosD = IsBridging = false;
             KcdMP = -1;
-            foreach (var list in new[] { kcdValues, thresholds, deviations })
-            {
-                while (list.Count <= b)
-                {
-                    list.Add(double.NaN);
-                }
-            }
+            KPO.grow(b, kcdValues, thresholds, deviations);
             // A repeat of bar b starts again from the matches confirmed before it.
             highMatches.RemoveAll(x => x.MomentumPeakIndex + pivotSize >= b);
             lowMatches.RemoveAll(x => x.MomentumPeakIndex + pivotSize >= b);

@@ -76,7 +76,7 @@ namespace DalraTra
         {
             HPeak = NegD = PosD = IsBridging = false;
             PeakOutHisto = -1;
-            grow(b);
+            grow(b, kpoValues, lineValues, raw);
             // A repeat of bar b starts again from the matches confirmed before it.
             highMatches.RemoveAll(x => x.MomentumPeakIndex + pivotSize >= b);
             lowMatches.RemoveAll(x => x.MomentumPeakIndex + pivotSize >= b);
@@ -240,9 +240,12 @@ namespace DalraTra
             return m1;
         }
 
-        private void grow(int b)
+        /// <summary>
+        /// Extends each list with NaN up to index b.
+        /// </summary>
+        internal static void grow(int b, params List<double>[] lists)
         {
-            foreach (var list in new[] { kpoValues, lineValues, raw })
+            foreach (var list in lists)
             {
                 while (list.Count <= b)
                 {
