@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using StudyRunner;
+using Xunit;
 
 namespace Tests
 {
@@ -11,6 +12,17 @@ namespace Tests
     static class Bars
     {
         public static readonly List<Bar> Sample = Runner.ReadBars("bars.csv");
+
+        /// <summary>
+        /// Runs the study over the sample bars with an invalid bar (no data, so every input NaN) in
+        /// the history of its first call, and checks that the last bar reads as it does without it.
+        /// </summary>
+        public static void InvalidBarIsLeftOut(string study)
+        {
+            var bars = Sample.ToList();
+            bars.Insert(10, new Bar { Date = bars[9].Date.AddMinutes(1), Open = double.NaN, High = double.NaN, Low = double.NaN, Close = double.NaN });
+            Assert.Equal(Runner.Run(study, Sample).Last().Curves, Runner.Run(study, bars).Last().Curves);
+        }
 
         /// <summary>
         /// One 15-minute bar per close; each bar opens at the previous close and reaches

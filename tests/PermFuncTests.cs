@@ -21,6 +21,12 @@ namespace Tests
         }
 
         [Fact]
+        public void AnInvalidBarInTheHistoryIsLeftOut()
+        {
+            Bars.InvalidBarIsLeftOut("KPermFunc");
+        }
+
+        [Fact]
         public void CodesWaitForTheWindowThenMarkHighAndLowPermission()
         {
             int Last(double[] closes)

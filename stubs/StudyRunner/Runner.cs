@@ -136,6 +136,12 @@ namespace StudyRunner
             for (int i = 0; i < bars.Count; i++)
             {
                 var b = bars[i];
+                // An invalid bar (no close) gives NaN for every input, as the host sends it.
+                if (double.IsNaN(b.Close))
+                {
+                    values[i] = double.NaN;
+                    continue;
+                }
                 switch (function)
                 {
                     case "open": values[i] = b.Open; break;

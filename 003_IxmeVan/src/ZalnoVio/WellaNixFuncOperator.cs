@@ -158,6 +158,11 @@ namespace ZalnoVio
 
                 for (int i = 0; i < DateMulti.Count(); i++)
                 {
+                    // An invalid bar (invalids are not filled) has NaN for every input and is no bar.
+                    if (double.IsNaN(DateMulti[i]) && double.IsNaN(HighMulti[i]) && double.IsNaN(LowMulti[i]) && double.IsNaN(CloseMulti[i]))
+                    {
+                        continue;
+                    }
                     barDate = new DateTime((int)Year[i], (int)Month[i], (int)Day[i], (int)hour[i], (int)minute[i], 0);
                     state.BarsDateIndex.Add(new KPFDrawObjects(barDate, (int)i_inputs[10][i]));
                     // The search matches both the minute and the index. Two bars in the same
