@@ -20,5 +20,11 @@ namespace Tests
             Assert.Contains(results, r => r["PermK"] > 80);
             Assert.Contains(results, r => r["PermK"] < 20);
         }
+
+        [Fact]
+        public void AnInvalidBarInTheHistoryIsLeftOut()
+        {
+            Bars.InvalidBarIsLeftOut("KPermSto");
+        }
     }
 }

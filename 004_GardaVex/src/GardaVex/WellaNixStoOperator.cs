@@ -209,6 +209,11 @@ namespace GardaVex
 
                 for (int i = 0; i < Open.Count; i++)
                 {
+                    // An invalid bar (invalids are not filled) has NaN for every input and is no bar.
+                    if (double.IsNaN(Open[i]) && double.IsNaN(High[i]) && double.IsNaN(Low[i]) && double.IsNaN(Close[i]))
+                    {
+                        continue;
+                    }
                     barDate = new DateTime((int)barYear[i],
 
                                            (int)barMonth[i],

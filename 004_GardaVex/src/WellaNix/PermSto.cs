@@ -104,11 +104,11 @@ namespace WellaNix
             double lowest = low;
             double highest = high;
 
-            // A price of 0 or less is pushed to the bottom of float range so that it drops out of
-            // the high/low comparison.
+            // A price of 0 or less is pushed to the far end of float range (the top for the low,
+            // the bottom for the high) so that it drops out of the high/low comparison.
             if (lowest <= 0)
             {
-                lowest = -float.MaxValue;
+                lowest = float.MaxValue;
             }
             if (highest <= 0)
             {
