@@ -18,6 +18,18 @@ namespace Tests
         }
 
         [Fact]
+        public void AnInvalidBarInTheHistoryIsLeftOut()
+        {
+            Bars.InvalidBarIsLeftOut("KRevAmounts");
+        }
+
+        [Fact]
+        public void AFirstBarOtherThanOneIsRefused()
+        {
+            Assert.False(new REVS.RevAmounts(10, false).loadData(100, 101, 99, 100, 2, 2));
+        }
+
+        [Fact]
         public void BarsThatShareAMinuteAreKeptApart()
         {
             var bars = Bars.FromCloses(Enumerable.Range(0, 150).Select(i => 100 + 3 * System.Math.Sin(i / 6.0)));

@@ -142,6 +142,10 @@ namespace MidaDex
 				// Calculate prev history
 				for (int j = 0; j < open.Count(); j++)
 				{
+					// An invalid bar (invalids are not filled) has NaN for every input and is no bar.
+					if (Double.IsNaN(open[j]) && Double.IsNaN(high[j]) && Double.IsNaN(low[j]) && Double.IsNaN(close[j])) {
+						continue;
+					}
 					barDate = new DateTime((int)year[j],(int)month[j],(int)day[j],(int)hour[j],(int)minute[j],0);
 					state.BarsDateIndex.Add(new KRevDrawObjects(barDate, (int)i_inputs[10][j]));
 					// Looks the just-added entry up again; if an earlier entry has the same date

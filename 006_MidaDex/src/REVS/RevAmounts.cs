@@ -57,6 +57,10 @@ namespace REVS
 				data.Add(new DataBar(open, high, low, close, barNum, date));
 				return true;
 			}
+			else if (data.Count < 1)
+			{
+				return false;
+			}
 			else
 			{
 				if (data[data.Count - 1].BarNum == barNum)
