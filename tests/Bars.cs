@@ -14,13 +14,18 @@ namespace Tests
         public static readonly List<Bar> Sample = Runner.ReadBars("bars.csv");
 
         /// <summary>
-        /// Runs the study over the sample bars with an invalid bar (no data, so every input NaN) in
-        /// the history of its first call, and checks that the last bar reads as it does without it.
+        /// A bar with no data, between bars 9 and 10: the host sends NaN for every input.
         /// </summary>
-        public static void InvalidBarIsLeftOut(string study)
+        public static Bar Invalid => new Bar { Date = Sample[9].Date.AddMinutes(1), Open = double.NaN, High = double.NaN, Low = double.NaN, Close = double.NaN };
+
+        /// <summary>
+        /// Runs the study over the sample bars with <paramref name="extra"/> put in before bar 10,
+        /// in the history of its first call, and checks that the last bar reads as it does without it.
+        /// </summary>
+        public static void LastBarIgnores(string study, Bar extra)
         {
             var bars = Sample.ToList();
-            bars.Insert(10, new Bar { Date = bars[9].Date.AddMinutes(1), Open = double.NaN, High = double.NaN, Low = double.NaN, Close = double.NaN });
+            bars.Insert(10, extra);
             Assert.Equal(Runner.Run(study, Sample).Last().Curves, Runner.Run(study, bars).Last().Curves);
         }
 

@@ -23,7 +23,7 @@ namespace Tests
         [Fact]
         public void AnInvalidBarInTheHistoryIsLeftOut()
         {
-            Bars.InvalidBarIsLeftOut("KPermFunc");
+            Bars.LastBarIgnores("KPermFunc", Bars.Invalid);
         }
 
         [Fact]

@@ -24,7 +24,7 @@ namespace Tests
         [Fact]
         public void AnInvalidBarInTheHistoryIsLeftOut()
         {
-            Bars.InvalidBarIsLeftOut("KPermSto");
+            Bars.LastBarIgnores("KPermSto", Bars.Invalid);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Tests
         [Fact]
         public void AnInvalidBarInTheHistoryIsLeftOut()
         {
-            Bars.InvalidBarIsLeftOut("KRevAmounts");
+            Bars.LastBarIgnores("KRevAmounts", Bars.Invalid);
         }
 
         [Fact]

@@ -47,6 +47,21 @@ namespace Tests
         }
 
         [Fact]
+        public void PeakFilterIsTheSmallestPeakMarked()
+        {
+            var marks = Runner.Run("ValnoLix", Bars.Sample, new Dictionary<string, string> { ["PeakFilter"] = "1000" }).SelectMany(r => r.Primitives);
+            Assert.DoesNotContain(marks, p => p is SymbolPrimitive);
+        }
+
+        [Fact]
+        public void AnInvalidBarOrABarInTheSameMinuteAsTheNextIsLeftOutOfTheHistory()
+        {
+            Bars.LastBarIgnores("ValnoLix", Bars.Invalid);
+            // Bar 10 comes in the same minute and takes its place.
+            Bars.LastBarIgnores("ValnoLix", new Bar { Date = Bars.Sample[10].Date, Open = 50, High = 51, Low = 49, Close = 50 });
+        }
+
+        [Fact]
         public void KcdIsTheOscillatorLessItsShortCycleAverage()
         {
             var kpo = new KPO(1, true, 0, 2, 4, 20, 2, 55, 0.01f, 50, 100f, 2, 0, 90, 2, 0, true, 2, true);

@@ -26,7 +26,7 @@ namespace MidaRo
 			// computed but not shown.
 			studyDefinition.Layout["Display", "KCD_Divergence", "Color"] = studyCurveDef5.AddColorParameter(Color.DarkGreen, 0);           // Color
 			studyDefinition.Layout["Display", "KCD_Divergence", "Weight"] = studyCurveDef5.AddWeightParameter(0.7);                      // StudyCurve Weight
-			studyDefinition.Layout["Display", "KCD_Divergence", "Display"] = studyCurveDef5.AddCurveTypeParameter(CurveType.StepLine, null); // StudyCurve display type
+			studyDefinition.Layout["Display", "KCD_Divergence", "Display"] = studyCurveDef5.AddCurveTypeParameter(CurveType.Bar, null); // StudyCurve display type
 
 			// Each range is 0 to 1000, so zero is allowed and the operator has to cope with a zero
 			// cycle or bar count.

@@ -170,7 +170,7 @@ namespace MidaRo
 					(float)peakFixed,
 					bridgeFilter,
 					MinMomStdDev,
-					MinMomValue,
+					peakFilter,
 					temp_useOutsideRule,
 					bridgeFilter,
 					UseBridgeRules
@@ -180,10 +180,14 @@ namespace MidaRo
 
 				for (Int32 i = 0; i < open.Count; i++)
 				{
+					// An invalid bar (invalids are not filled) has NaN for every input and is no bar.
+					if (Double.IsNaN(open[i]) && Double.IsNaN(high[i]) && Double.IsNaN(low[i]) && Double.IsNaN(close[i]))
+						continue;
 
 					barDate = new DateTime((Int32)year[i], (Int32)month[i], (Int32)day[i], (Int32)hour[i], (Int32)min[i], 0);
 
-					state.BarsDateIndex.Add(new KCDDrawObjects(barDate));
+					if (!state.BarsDateIndex.Exists(x => x.Date == barDate))
+						state.BarsDateIndex.Add(new KCDDrawObjects(barDate));
 					// Finds the first entry with this date, so a repeated minute points back at
 					// the earlier entry and its values get overwritten.
 					barNum = state.BarsDateIndex.IndexOf(state.BarsDateIndex.Find(x => x.Date == barDate));
