@@ -19,6 +19,12 @@ namespace Tests
         public static Bar Invalid => new Bar { Date = Sample[9].Date.AddMinutes(1), Open = double.NaN, High = double.NaN, Low = double.NaN, Close = double.NaN };
 
         /// <summary>
+        /// A bar far from the others in bar 10's minute, before it: bar 10 takes its place where a
+        /// study keeps one bar a minute.
+        /// </summary>
+        public static Bar InBar10sMinute => new Bar { Date = Sample[10].Date, Open = 50, High = 51, Low = 49, Close = 50 };
+
+        /// <summary>
         /// Runs the study over the sample bars with <paramref name="extra"/> put in before bar 10,
         /// in the history of its first call, and checks that the last bar reads as it does without it.
         /// </summary>

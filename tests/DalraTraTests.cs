@@ -42,6 +42,20 @@ namespace Tests
         }
 
         [Fact]
+        public void PeakFilterIsTheSmallestPeakMarked()
+        {
+            var marks = Runner.Run("DalraTra", Bars.Sample, new Dictionary<string, string> { ["PeakFilter"] = "1000" }).SelectMany(r => r.Primitives);
+            Assert.DoesNotContain(marks, p => p is LinePrimitive l && l.Tooltip.StartsWith("KPO HistoPeak"));
+        }
+
+        [Fact]
+        public void AnInvalidBarOrABarInTheSameMinuteAsTheNextIsLeftOutOfTheHistory()
+        {
+            Bars.LastBarIgnores("DalraTra", Bars.Invalid);
+            Bars.LastBarIgnores("DalraTra", Bars.InBar10sMinute);
+        }
+
+        [Fact]
         public void TheSlopeFilterDropsAPeakBarelyAboveItsNeighbours()
         {
             var kpo = Engine();

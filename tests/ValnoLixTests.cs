@@ -57,8 +57,7 @@ namespace Tests
         public void AnInvalidBarOrABarInTheSameMinuteAsTheNextIsLeftOutOfTheHistory()
         {
             Bars.LastBarIgnores("ValnoLix", Bars.Invalid);
-            // Bar 10 comes in the same minute and takes its place.
-            Bars.LastBarIgnores("ValnoLix", new Bar { Date = Bars.Sample[10].Date, Open = 50, High = 51, Low = 49, Close = 50 });
+            Bars.LastBarIgnores("ValnoLix", Bars.InBar10sMinute);
         }
 
         [Fact]

@@ -152,15 +152,19 @@ namespace QuataNix
                 s.mKPO = new DalraTra.KPO(pivotSize, temp_ConsiderInsides, bridgePeaks, bridgePivot, 
                                         shortCycle, longCycle, tolerance, numBars, (float)slopeFilter, 
                                         sensitivity, (float)lineOfSight * 100f, (float)peakStdDev, 
-                                        percent, (float)peakFixed, bridgeFilter, temp_minHistoValue, 
+                                        percent, (float)peakFixed, bridgeFilter, peakFilter, 
                                         temp_useOutsideRule, bridgeFilter, UseBridgeRules);
                 s.BarsDateIndex = new List<KPODrawObjects>();
                 prevBarNum = 0;
 
                 for (int n = 0; n < Open.Count; n++)
                 {
+                    // An invalid bar (invalids are not filled) has NaN for every input and is no bar.
+                    if (double.IsNaN(Open[n]) && double.IsNaN(High[n]) && double.IsNaN(Low[n]) && double.IsNaN(Close[n]))
+                        continue;
                     barDate = new DateTime((int)year[n], (int)month[n], (int)day[n], (int)hour[n], (int)minute[n], 0);
-                    s.BarsDateIndex.Add(new KPODrawObjects(barDate));
+                    if (!s.BarsDateIndex.Exists(x => x.Date == barDate))
+                        s.BarsDateIndex.Add(new KPODrawObjects(barDate));
                     // The bar index is found by searching for the date. If two bars share a
                     // minute, Find returns the first one, so the later bar overwrites that entry.
                     barNum = s.BarsDateIndex.IndexOf(s.BarsDateIndex.Find(x => x.Date == barDate));
