@@ -26,13 +26,20 @@ namespace Tests
 
         /// <summary>
         /// Runs the study over the sample bars with <paramref name="extra"/> put in before bar 10,
-        /// in the history of its first call, and checks that the last bar reads as it does without it.
+        /// in the history of its first call, and checks that the last 100 bars read and draw as
+        /// they do without it.
         /// </summary>
-        public static void LastBarIgnores(string study, Bar extra)
+        public static void LastBarsIgnore(string study, Bar extra)
         {
             var bars = Sample.ToList();
             bars.Insert(10, extra);
-            Assert.Equal(Runner.Run(study, Sample).Last().Curves, Runner.Run(study, bars).Last().Curves);
+            IEnumerable<string> Read(IList<Bar> series)
+            {
+                var results = Runner.Run(study, series);
+                return Enumerable.Range(series.Count - 100, 100).Select(t => string.Join(" ", results[t].Curves)
+                    + string.Join(" ", results[t].Primitives.Select(p => Runner.Describe(p, series, t))));
+            }
+            Assert.Equal(Read(Sample), Read(bars));
         }
 
         /// <summary>

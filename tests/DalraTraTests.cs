@@ -51,8 +51,8 @@ namespace Tests
         [Fact]
         public void AnInvalidBarOrABarInTheSameMinuteAsTheNextIsLeftOutOfTheHistory()
         {
-            Bars.LastBarIgnores("DalraTra", Bars.Invalid);
-            Bars.LastBarIgnores("DalraTra", Bars.InBar10sMinute);
+            Bars.LastBarsIgnore("DalraTra", Bars.Invalid);
+            Bars.LastBarsIgnore("DalraTra", Bars.InBar10sMinute);
         }
 
         [Fact]

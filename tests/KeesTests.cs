@@ -65,6 +65,13 @@ namespace Tests
         }
 
         [Fact]
+        public void AnInvalidBarOrABarInTheSameMinuteAsTheNextIsLeftOutOfTheHistory()
+        {
+            Bars.LastBarsIgnore("CyreLio", Bars.Invalid);
+            Bars.LastBarsIgnore("CyreLio", Bars.InBar10sMinute);
+        }
+
+        [Fact]
         public void PeakCodesListTheSwingsConfirmedOnABarOldestFirst()
         {
             // Flat highs: lows at bars 1 and 3, so the high between them is reported before the second.

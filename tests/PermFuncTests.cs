@@ -23,7 +23,7 @@ namespace Tests
         [Fact]
         public void AnInvalidBarInTheHistoryIsLeftOut()
         {
-            Bars.LastBarIgnores("KPermFunc", Bars.Invalid);
+            Bars.LastBarsIgnore("KPermFunc", Bars.Invalid);
         }
 
         [Fact]

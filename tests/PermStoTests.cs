@@ -24,7 +24,7 @@ namespace Tests
         [Fact]
         public void AnInvalidBarInTheHistoryIsLeftOut()
         {
-            Bars.LastBarIgnores("KPermSto", Bars.Invalid);
+            Bars.LastBarsIgnore("KPermSto", Bars.Invalid);
         }
     }
 }

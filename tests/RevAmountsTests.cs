@@ -20,7 +20,7 @@ namespace Tests
         [Fact]
         public void AnInvalidBarInTheHistoryIsLeftOut()
         {
-            Bars.LastBarIgnores("KRevAmounts", Bars.Invalid);
+            Bars.LastBarsIgnore("KRevAmounts", Bars.Invalid);
         }
 
         [Fact]

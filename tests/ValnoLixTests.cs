@@ -56,8 +56,8 @@ namespace Tests
         [Fact]
         public void AnInvalidBarOrABarInTheSameMinuteAsTheNextIsLeftOutOfTheHistory()
         {
-            Bars.LastBarIgnores("ValnoLix", Bars.Invalid);
-            Bars.LastBarIgnores("ValnoLix", Bars.InBar10sMinute);
+            Bars.LastBarsIgnore("ValnoLix", Bars.Invalid);
+            Bars.LastBarsIgnore("ValnoLix", Bars.InBar10sMinute);
         }
 
         [Fact]

@@ -227,9 +227,7 @@ namespace KEES_CQG
             else return true;
         }
         /// <summary>
-        /// Mirror of isFirstLongSignal using "strictly below". Its guard uses &lt;= 0, so index 0
-        /// is never compared, and one more swing is needed than on the long side before it can
-        /// return false.
+        /// Mirror of isFirstLongSignal using "strictly below".
         /// </summary>
         private bool isFirstShortSignal(List<KeesSwing> swings, int NumSwingsBack, int StartingIndex, int MinNumSwings)
         {
@@ -240,7 +238,7 @@ namespace KEES_CQG
             if (NumSwingsBack == 0 && StartingIndex == 0 && MinNumSwings == 0) return false;
 
             // do not have enough swings for the calculation so this must be the first
-            if (checkSwing <= 0 || checkSwing - NumSwingsBack <= 0) return true;
+            if (checkSwing < 0 || checkSwing - NumSwingsBack < 0) return true;
 
             {
                 for (var i = checkSwing; i > (checkSwing - NumSwingsBack); i--)
@@ -376,11 +374,15 @@ namespace KEES_CQG
                 prevBarNum = 0;
                 for (var i = 0; i < open.Count; i++)
                 {
+                    // An invalid bar (invalids are not filled) has NaN for every input and is no bar.
+                    if (Double.IsNaN(open[i]) && Double.IsNaN(high[i]) && Double.IsNaN(low[i]) && Double.IsNaN(close[i]))
+                        continue;
                     // Input 11 is minutes since 1900-01-01. For example, 60 becomes 1900-01-01
                     // 01:00.
                     var ts = TimeSpan.FromMinutes(i_inputs[11][i]);
                     barDate = _year1900 + ts;
-                    state.BarsDateIndex.Add(new KEESDrawObjects(barDate));
+                    if (!state.BarsDateIndex.Exists(x => x.Date == barDate))
+                        state.BarsDateIndex.Add(new KEESDrawObjects(barDate));
                    
                     // Finds the first entry with this date. If two bars share a timestamp, the
                     // later one writes into the earlier slot, and barNum stops matching i.
