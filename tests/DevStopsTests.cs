@@ -34,6 +34,12 @@ namespace Tests
         }
 
         [Fact]
+        public void AnInvalidBarInTheHistoryIsLeftOut()
+        {
+            Bars.LastBarsIgnore("KDevStops", Bars.Invalid);
+        }
+
+        [Fact]
         public void AGapBarsRangeIsCappedAtOneAndThreeQuartersTheAverage()
         {
             var stops = new STOPS.DevStops(5, 21, 10, false);

@@ -174,6 +174,11 @@ namespace DevStops_CQG
         state.mDevStops = new STOPS.DevStops(numBars, periodSMA, periodFMA, false);
         for (int i = 0; i < open.Count; i++)
         {
+          // An invalid bar (invalids are not filled) has NaN for every input and is no bar.
+          if (double.IsNaN(open[i]) && double.IsNaN(high[i]) && double.IsNaN(low[i]) && double.IsNaN(close[i]))
+          {
+            continue;
+          }
           barDate = new DateTime((int)yyyy[i], (int)mm[i], (int)dd[i], (int)hh[i], (int)min[i], 0);
           state.BarsDateIndex.Add(new KDSDrawObjects(barDate, (int)i_inputs[10][i]));
           // Find returns the first record with this date and index, so duplicates in the input

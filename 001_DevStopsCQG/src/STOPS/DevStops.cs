@@ -92,7 +92,7 @@ namespace STOPS
       {
         barIndex = data.Count + 1;
         data.Add(new DataBar(open, high, low, close, data.Count, barIndex, date2));
-        return barIndex + 1;
+        return barIndex;
       }
 
 
@@ -198,7 +198,7 @@ namespace STOPS
 
         temptp3 = (float)Math.Pow(x - temptp2, 2);
 
-        for (ii = i_i - (numBars - 1); ii != i_i; ii++)
+        for (ii = i_i - (numBars - 1); ii < i_i; ii++)
         {
           temptp3 += (float)Math.Pow(data[ii].Strd3 - temptp2, 2);
         }
