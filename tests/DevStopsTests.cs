@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CQG.Operators;
 using StudyRunner;
 using Xunit;
 
@@ -37,6 +38,30 @@ namespace Tests
         public void AnInvalidBarInTheHistoryIsLeftOut()
         {
             Bars.LastBarsIgnore("KDevStops", Bars.Invalid);
+        }
+
+        [Fact]
+        public void TheFormingBarSentAgainUpdatesItsRecord()
+        {
+            // The host's first call ends at the forming bar, which it sends again as it changes.
+            string Run(bool sendAgain)
+            {
+                var op = new DevStops_CQG.DevStopsOperator();
+                int lookback = op.Initialize(Runner.FindStudy("KDevStops").Parameters.ToDictionary(p => p.Name, p => Convert.ToString(p.DefaultValue)), null);
+                IDeepCloneable state = null;
+                var outputs = new double[4];
+                foreach (int t in sendAgain ? new[] { lookback - 1, lookback - 1, lookback } : new[] { lookback - 1, lookback })
+                {
+                    var window = Bars.Sample.Skip(t - lookback + 1).Take(lookback).ToList();
+                    IList<double> Input(Func<Bar, double> value) => window.Select(value).ToList();
+                    var inputs = new[] { Input(b => b.Open), Input(b => b.High), Input(b => b.Low), Input(b => b.Close),
+                        Input(b => b.Date.Month), Input(b => b.Date.Day), Input(b => b.Date.Year), Input(b => b.Date.Hour), Input(b => b.Date.Minute),
+                        Input(b => (b.Date - new DateTime(1900, 1, 1)).TotalMinutes), Input(b => 0) };
+                    op.Calculate(inputs, outputs, ref state, new List<object>());
+                }
+                return string.Join(" ", outputs);
+            }
+            Assert.Equal(Run(false), Run(true));
         }
 
         [Fact]

@@ -188,7 +188,7 @@ namespace DevStops_CQG
           state.BarsDateIndex[barNum].High = high[i];
           state.BarsDateIndex[barNum].Low = low[i];
           state.BarsDateIndex[barNum].Close = close[i];
-          state.BarsDateIndex[barNum].CQGBarDate = _year1900 + TimeSpan.FromMilliseconds(i_inputs[9][i]); ;
+          state.BarsDateIndex[barNum].CQGBarDate = _year1900 + TimeSpan.FromMinutes(i_inputs[9][i]); ;
           var chartTime = new ChartTime();
           var chartPoint = new ChartPosition(chartTime, 0);
 
@@ -213,9 +213,9 @@ namespace DevStops_CQG
       else
       {
 
-        // Later calls key the bar by the TimeOf value (milliseconds since 1900-01-01) rather than
+        // Later calls key the bar by the TimeOf value (minutes since 1900-01-01) rather than
         // the month/day/year fields used on the first call.
-        DateTime barStart = _year1900 + TimeSpan.FromMilliseconds(i_inputs[9].Last());
+        DateTime barStart = _year1900 + TimeSpan.FromMinutes(i_inputs[9].Last());
 
         barDate = barStart;
 
