@@ -1,5 +1,4 @@
 using CQG.Operators;
-using CQG.Operators.Primitives;
 using STOPS;
 using System;
 using System.Collections.Generic;
@@ -55,7 +54,7 @@ namespace DevStops_CQG
     private class State : IDeepCloneable
     {
       public List<KDSDrawObjects> BarsDateIndex = new List<KDSDrawObjects>();
-      public STOPS.DevStops mDevStops;
+      public DevStops mDevStops;
 
       public object DeepClone()
       {
@@ -134,7 +133,7 @@ namespace DevStops_CQG
       _barsRebuilder = i_barsRebuilder;
       init = false;            
       // Requests numBars * 2 bars of history; with the default 30 this is 60.
-      return Convert.ToInt32(numBars * 2);
+      return numBars * 2;
     }
 
     public void Calculate(IList<double>[] i_inputs, double[] io_outputs, ref IDeepCloneable io_state, IList<object> io_primitives)
@@ -171,7 +170,7 @@ namespace DevStops_CQG
       if (state == null)
       {
         state = new State();
-        state.mDevStops = new STOPS.DevStops(numBars, periodSMA, periodFMA, false);
+        state.mDevStops = new DevStops(numBars, periodSMA, periodFMA, false);
         for (int i = 0; i < open.Count; i++)
         {
           // An invalid bar (invalids are not filled) has NaN for every input and is no bar.
@@ -188,9 +187,7 @@ namespace DevStops_CQG
           state.BarsDateIndex[barNum].High = high[i];
           state.BarsDateIndex[barNum].Low = low[i];
           state.BarsDateIndex[barNum].Close = close[i];
-          state.BarsDateIndex[barNum].CQGBarDate = _year1900 + TimeSpan.FromMinutes(i_inputs[9][i]); ;
-          var chartTime = new ChartTime();
-          var chartPoint = new ChartPosition(chartTime, 0);
+          state.BarsDateIndex[barNum].CQGBarDate = _year1900 + TimeSpan.FromMinutes(i_inputs[9][i]);
 
           state.mDevStops.loadData(
             (float)state.BarsDateIndex[barNum].Open,

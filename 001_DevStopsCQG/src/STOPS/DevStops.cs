@@ -105,15 +105,15 @@ namespace STOPS
     public bool kstop(int barNum)
     {
 
-      int i, ii, iii, i_iii = barNum - 1 - 1, i_iiiii = barNum - 1 - 2, i_i = barNum - 1;
-      float minv, maxv, temptp1 = 0, sma, fma;
-      float temp = 0, temptp2 = 0, temptp3 = 0;
+      int i, ii, iii, prevIndex = barNum - 1 - 1, prev2Index = barNum - 1 - 2, index = barNum - 1;
+      float minv, maxv, rangeDeviation = 0, sma, fma;
+      float closeSum = 0, rangeAverage = 0, squareSum = 0;
       bool oscl = false;
 
       suffData = false;
 
       // The first bar has no previous bar, so nothing is computed for it.
-      if (i_iii == -1)
+      if (prevIndex == -1)
       {
         return false;
       }
@@ -134,26 +134,26 @@ namespace STOPS
       }
       else
       {
-        i_iii--; i_iiiii--; i_i--;
+        prevIndex--; prev2Index--; index--;
       }
 
       // Moving averages use up to sBars/fBars closes, fewer early on: at bar 5 with sBars 21 the
       // slow average spans 5 closes.
-      int temp2 = Math.Min(barNum, sBars);
-      for (i = barNum - temp2; i != barNum; i++)
+      int count = Math.Min(barNum, sBars);
+      for (i = barNum - count; i != barNum; i++)
       {
-        temp += data[i].Close;
+        closeSum += data[i].Close;
       }
-      sma = temp / temp2;
+      sma = closeSum / count;
 
 
-      temp = 0;
-      temp2 = Math.Min(barNum, fBars);
-      for (i = barNum - temp2; i != barNum; i++)
+      closeSum = 0;
+      count = Math.Min(barNum, fBars);
+      for (i = barNum - count; i != barNum; i++)
       {
-        temp += data[i].Close;
+        closeSum += data[i].Close;
       }
-      fma = temp / temp2;
+      fma = closeSum / count;
 
       if (fma > sma)
       {
@@ -164,8 +164,8 @@ namespace STOPS
       {
         // Range x spans the previous bar's extremes, this bar's high/low and the close two bars
         // back, a true-range style measure.
-        minv = min3(prevLow, data[barNum - 1].Low, data[i_iiiii].Close);
-        maxv = max3(prevHigh, data[barNum - 1].High, data[i_iiiii].Close);
+        minv = min3(prevLow, data[barNum - 1].Low, data[prev2Index].Close);
+        maxv = max3(prevHigh, data[barNum - 1].High, data[prev2Index].Close);
       }
       else
       {
@@ -186,33 +186,33 @@ namespace STOPS
         {
           suffData = true;
         }
-        temptp2 = x;
+        rangeAverage = x;
 
         // Mean of this range and the previous numBars-1 stored ranges; e.g. numBars 30 averages 30
         // values.
-        for (ii = i_i - (numBars - 1); ii < i_i; ii++)
+        for (ii = index - (numBars - 1); ii < index; ii++)
         {
-          temptp2 += data[ii].Strd3;
+          rangeAverage += data[ii].Strd3;
         }
-        temptp2 /= numBars;
+        rangeAverage /= numBars;
 
-        temptp3 = (float)Math.Pow(x - temptp2, 2);
+        squareSum = (float)Math.Pow(x - rangeAverage, 2);
 
-        for (ii = i_i - (numBars - 1); ii < i_i; ii++)
+        for (ii = index - (numBars - 1); ii < index; ii++)
         {
-          temptp3 += (float)Math.Pow(data[ii].Strd3 - temptp2, 2);
+          squareSum += (float)Math.Pow(data[ii].Strd3 - rangeAverage, 2);
         }
 
-        temptp1 = (float)Math.Sqrt(temptp3 / numBars);
+        rangeDeviation = (float)Math.Sqrt(squareSum / numBars);
 
-        PO = data[i_iii].pO;
+        PO = data[prevIndex].pO;
       }
 
       // While fma > sma the base follows highs: it resets to the high on a direction change or
       // when the high exceeds it; otherwise it follows lows.
       if (oscl)
       {
-        if (!data[i_iii].oscl || PO < data[barNum - 1].High)
+        if (!data[prevIndex].oscl || PO < data[barNum - 1].High)
         {
           PO = data[barNum - 1].High;
         }
@@ -220,7 +220,7 @@ namespace STOPS
       }
       else
       {
-        if (data[i_iii].oscl || PO > data[barNum - 1].Low)
+        if (data[prevIndex].oscl || PO > data[barNum - 1].Low)
         {
           PO = data[barNum - 1].Low;
         }
@@ -229,10 +229,10 @@ namespace STOPS
 
       // Caps a single-bar range at 1.75 times the previous average range, so a gap does not blow
       // out the stop.
-      if (x > data[i_iii].Satr3 * GapDistanceMultiplier && data[i_iii].Satr3 > 0)
-        x = (data[i_iii].Satr3 * GapDistanceMultiplier);
+      if (x > data[prevIndex].Satr3 * GapDistanceMultiplier && data[prevIndex].Satr3 > 0)
+        x = (data[prevIndex].Satr3 * GapDistanceMultiplier);
 
-      data[barNum - 1].KStop_SET(PO, x, temptp2, temptp1, oscl);
+      data[barNum - 1].KStop_SET(PO, x, rangeAverage, rangeDeviation, oscl);
 
       if (barNum == 1)
       {
@@ -247,34 +247,34 @@ namespace STOPS
 
     public void ReCalcStop(int barNum)
     {
-      float Satr3_temp = 0;
-      float Satr3AVG = 0;
+      float range = 0;
+      float rangeAverage = 0;
       float Sdtr3 = 0;
       int i, ii;
       i = barNum - 1;
 
-      Satr3_temp = data[barNum - 1].Strd3;
+      range = data[barNum - 1].Strd3;
 
       // Reaches numBars-1 bars back from barNum, so barNum must be at least numBars or the index
       // goes negative.
       for (ii = i - (numBars - 1); ii <= i; ii++)
       {
-        Satr3AVG += data[ii].Strd3;
+        rangeAverage += data[ii].Strd3;
       }
 
 
-      Satr3AVG /= numBars;
+      rangeAverage /= numBars;
 
-      float temp2 = (float)Math.Pow((Satr3_temp - Satr3AVG), 2);
+      float squareSum = (float)Math.Pow((range - rangeAverage), 2);
 
       for (ii = i - (numBars - 1); ii < i; ii++)
       {
-        temp2 += (float)Math.Pow(data[ii].Strd3 - Satr3AVG, 2);
+        squareSum += (float)Math.Pow(data[ii].Strd3 - rangeAverage, 2);
       }
 
-      Sdtr3 = (float)Math.Sqrt((temp2 / numBars));
+      Sdtr3 = (float)Math.Sqrt((squareSum / numBars));
 
-      data[barNum - 1].KStop_SET(data[barNum - 1].pO, Satr3_temp, Satr3AVG, Sdtr3, data[barNum - 1].oscl);
+      data[barNum - 1].KStop_SET(data[barNum - 1].pO, range, rangeAverage, Sdtr3, data[barNum - 1].oscl);
 
     }
     /// <summary>
@@ -285,18 +285,18 @@ namespace STOPS
     {
       int i;
       i = barNum - 1;
-      float temp = data[i].pO;
-      float temp_value = data[i].Satr3 + (data[i].Sdtr3 * value);
+      float stop = data[i].pO;
+      float distance = data[i].Satr3 + (data[i].Sdtr3 * value);
 
       if (data[i].oscl)
       {
-        temp -= temp_value;
+        stop -= distance;
       }
       else
       {
-        temp += temp_value;
+        stop += distance;
       }
-      return temp;
+      return stop;
     }
 
 
