@@ -17,10 +17,10 @@ namespace MidaDex
 		/// Per-series state the host hands back on each call. DeepClone copies references only, so
 		/// a clone shares the same list and RevAmounts instance.
 		/// </summary>
-		private class State : CQG.Operators.IDeepCloneable
+		private class State : IDeepCloneable
 		{
 			public List<KRevDrawObjects> BarsDateIndex = new List<KRevDrawObjects>();
-			public REVS.RevAmounts mRev;
+			public RevAmounts mRev;
 			
 			#region IDeepCloneable Members
 			public Object DeepClone()
@@ -78,22 +78,22 @@ namespace MidaDex
 		/// </summary>
 		public int Initialize(IDictionary<string, string> i_params, IBarsRebuilder i_barsRebuilder)
 		{
-			bool tests = false;
+			bool parsed = false;
 			
 			// Warn level uses zero deviations, so it is the capped average range alone.
 			warn = 0;
 		
-			tests = double.TryParse(i_params["Dev1"], out dev1);
-			if (!(tests)) { throw new Exception("Dev1 cannot be parsed"); }
+			parsed = double.TryParse(i_params["Dev1"], out dev1);
+			if (!(parsed)) { throw new Exception("Dev1 cannot be parsed"); }
 			
-			tests = double.TryParse(i_params["Dev2"], out dev2);
-			if (!(tests)) { throw new Exception("Dev2 cannot be parsed"); }
+			parsed = double.TryParse(i_params["Dev2"], out dev2);
+			if (!(parsed)) { throw new Exception("Dev2 cannot be parsed"); }
 			
-			tests = double.TryParse(i_params["Dev3"], out dev3);
-			if (!(tests)) { throw new Exception("Dev3 cannot be parsed"); }
+			parsed = double.TryParse(i_params["Dev3"], out dev3);
+			if (!(parsed)) { throw new Exception("Dev3 cannot be parsed"); }
 			
-            tests = int.TryParse(i_params["NumBars"], out numBars);
-			if (!(tests)) { throw new Exception("NumBars cannot be parsed"); }
+            parsed = int.TryParse(i_params["NumBars"], out numBars);
+			if (!(parsed)) { throw new Exception("NumBars cannot be parsed"); }
 
 			init = false;
 			prevBarNum = -1;
@@ -101,7 +101,7 @@ namespace MidaDex
 			_barsRebuilder = i_barsRebuilder;
 
 			// Example: NumBars 30 requests 60 bars of history.
-			return Convert.ToInt32(numBars * 2);
+			return numBars * 2;
 		}
 
         public void Calculate(IList<double>[] i_inputs, double[] io_outputs, ref IDeepCloneable io_state, IList<object> io_primitives)
@@ -136,7 +136,7 @@ namespace MidaDex
 			{
 				state = new State();
 				state.BarsDateIndex = new List<KRevDrawObjects>();
-				state.mRev = new REVS.RevAmounts(numBars, false);
+				state.mRev = new RevAmounts(numBars, false);
 				prevBarNum = -1;
 				
 				// Calculate prev history

@@ -22,7 +22,7 @@ namespace REVS
 		private bool intraday;
 		private bool d3NB;
 		
-		private System.Collections.Generic.List<DataBar> data = new System.Collections.Generic.List<DataBar>();
+		private List<DataBar> data = new List<DataBar>();
 		
 		private float GapDistanceMultiplier = 1.75f;
 		
@@ -109,19 +109,19 @@ namespace REVS
 		public bool krev(int barNum)
 		{
 			int i;
-			int curBarNum = (barNum - 1) - 1;
-			int prevCloseBarNum = ((barNum - 1) - 1) - 1;
-			int curAvBarNum = (barNum - 1);
+			int prevIndex = (barNum - 1) - 1;
+			int prevCloseIndex = ((barNum - 1) - 1) - 1;
+			int index = (barNum - 1);
 
 			float diffHL;
-			float average3day = 0.0f;
+			float rangeAverage = 0.0f;
 			float stanDeviation = 0.0f;
 			bool set = false;
 			float low = 0.0f;
 			float high = 0.0f;
 
 			// Bar 1 has no previous bar, so nothing is computed.
-			if (curBarNum == -1) return false;
+			if (prevIndex == -1) return false;
 
 			if ((barNum > 1) && (barNum > prevBarNum))
 			{
@@ -137,17 +137,17 @@ namespace REVS
 			}
 			else
 			{
-				curBarNum--;
-				prevCloseBarNum--;
-				curAvBarNum--;
+				prevIndex--;
+				prevCloseIndex--;
+				index--;
 			}
 
 			// From bar 3 on the range spans the previous bar's high/low, this bar's, and the close
 			// two bars back, so gaps between bars are included.
 			if (barNum > 2)
 			{
-				low = min3(prevLow, data[barNum - 1].Low, data[prevCloseBarNum].Close);
-				high = max3(prevHigh, data[barNum - 1].High, data[prevCloseBarNum].Close);
+				low = min3(prevLow, data[barNum - 1].Low, data[prevCloseIndex].Close);
+				high = max3(prevHigh, data[barNum - 1].High, data[prevCloseIndex].Close);
 			}
 			else
 			{
@@ -162,18 +162,18 @@ namespace REVS
 				{
 					set = true;
 				}
-				average3day = diffHL;
+				rangeAverage = diffHL;
 				// The current range plus the NumBars-1 stored values before it give NumBars
-				// samples; e.g. NumBars 30 uses indices curAvBarNum-29 to curAvBarNum-1.
-				for (i = (curAvBarNum - (numBars - 1)); i < curAvBarNum; i++)
+				// samples; e.g. NumBars 30 uses indices index-29 to index-1.
+				for (i = (index - (numBars - 1)); i < index; i++)
 				{
-					average3day = average3day + data[i].trd3;
+					rangeAverage = rangeAverage + data[i].trd3;
 				}
-				average3day = average3day / numBars;
-				stanDeviation = (float)Math.Pow((diffHL - average3day), 2);
-				for (i = (curAvBarNum - (numBars - 1)); i < curAvBarNum; i++)
+				rangeAverage = rangeAverage / numBars;
+				stanDeviation = (float)Math.Pow((diffHL - rangeAverage), 2);
+				for (i = (index - (numBars - 1)); i < index; i++)
 				{
-					stanDeviation = stanDeviation + (float)Math.Pow((data[i].trd3 - average3day), 2);
+					stanDeviation = stanDeviation + (float)Math.Pow((data[i].trd3 - rangeAverage), 2);
 				}
 				// Population deviation: divides by NumBars, not NumBars-1.
 				stanDeviation = (float)Math.Sqrt(stanDeviation / numBars);
@@ -181,12 +181,12 @@ namespace REVS
 
 			// Caps a gap: with a previous average of 10 the range is held to 17.5. A zero or
 			// negative average disables the cap.
-			if ((diffHL > ((data[curBarNum].atr3) * GapDistanceMultiplier)) && (data[curBarNum].atr3 > 0))
+			if ((diffHL > ((data[prevIndex].atr3) * GapDistanceMultiplier)) && (data[prevIndex].atr3 > 0))
 			{
-				diffHL = ((data[curBarNum].atr3) * GapDistanceMultiplier);
+				diffHL = ((data[prevIndex].atr3) * GapDistanceMultiplier);
 			}
 
-			data[barNum - 1].KRev_SET(diffHL, average3day, stanDeviation);
+			data[barNum - 1].KRev_SET(diffHL, rangeAverage, stanDeviation);
 
 			if (barNum == 1)
 			{
@@ -207,8 +207,7 @@ namespace REVS
 		public float getVal(float value, int barNum)
 		{
 			int i = barNum - 1;
-			float warn = data[i].atr3 + data[i].dtr3 * value;
-			return warn;
+			return data[i].atr3 + data[i].dtr3 * value;
 		}
 		
 		#region Private Functions
