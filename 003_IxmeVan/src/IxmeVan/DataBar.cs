@@ -13,9 +13,9 @@ namespace IxmeVan
 
         public DataBar(float high, float low, float close, int barNum)
         {
-            High = (double)high;
-            Low = (double)low;
-            Close = (double)close;
+            High = high;
+            Low = low;
+            Close = close;
             BarNum = barNum;
             prevCode = 0;
         }

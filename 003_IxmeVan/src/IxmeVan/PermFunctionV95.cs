@@ -87,9 +87,9 @@ namespace IxmeVan
 
             // The window is the last min(multiplier*length, barNum) bars. For example, with 3 and
             // 9 at bar 5 it covers 5 bars, and from bar 27 on it covers 27.
-            int bn = (int)Math.Min(multiplier * length, barNum) - 1;
-            double b_low = (double)low;
-            double b_high = (double)high;
+            int bn = Math.Min(multiplier * length, barNum) - 1;
+            double b_low = low;
+            double b_high = high;
 
             if (b_low <= 0)
             {
@@ -110,10 +110,10 @@ namespace IxmeVan
             startIndex = data.Count - 1 - bn;
             for (int L = startIndex; L <= data.Count - 1; L++)
             {
-                if ((double)data[L].Low < b_low)
-                    b_low = (double)data[L].Low;
-                if ((double)data[L].High > b_high)
-                    b_high = (double)data[L].High;
+                if (data[L].Low < b_low)
+                    b_low = data[L].Low;
+                if (data[L].High > b_high)
+                    b_high = data[L].High;
             }
 
 
@@ -185,10 +185,10 @@ namespace IxmeVan
                 P2 = data.Count - 3,
                 P3 = data.Count - 4;
 
-            int bn = (int)Math.Min(multiplier * length, barNum) - 1;
+            int bn = Math.Min(multiplier * length, barNum) - 1;
 
-            double b_low = (double)data[barNum - 1].Low;
-            double b_high = (double)data[barNum - 1].High;
+            double b_low = data[barNum - 1].Low;
+            double b_high = data[barNum - 1].High;
 
             if (b_low <= 0)
             {
@@ -211,10 +211,10 @@ namespace IxmeVan
             startIndex = data.Count - 1 - bn;
             for (int L = startIndex; L <= data.Count - 1; L++)
             {
-                if ((double)data[L].Low < b_low)
-                    b_low = (double)data[L].Low;
-                if ((double)data[L].High > b_high)
-                    b_high = (double)data[L].High;
+                if (data[L].Low < b_low)
+                    b_low = data[L].Low;
+                if (data[L].High > b_high)
+                    b_high = data[L].High;
             }
 
             double TDF, TDS, avgDS, avgDF;
@@ -250,21 +250,21 @@ namespace IxmeVan
             {
                 return -42;
             }
-            else if ((avgDF > avgDS) && (avgDF <= (double)OverBought))
+            else if ((avgDF > avgDS) && (avgDF <= OverBought))
             {
                 prevCode = 1;
                 data[barNum - 1].prevCode = prevCode;
 
                 return 1;
             }
-            else if ((avgDF > avgDS) && ((avgDF - avgDS) >= (double)ProximityFactor))
+            else if ((avgDF > avgDS) && ((avgDF - avgDS) >= ProximityFactor))
             {
                 prevCode = 2;
                 data[barNum - 1].prevCode = prevCode;
 
                 return 2;
             }
-            else if ((avgDF <= avgDS) && ((Math.Abs(avgDF - avgDS) < (double)ProximityFactor)) && (avgDS < (double)OverSold) && (avgDF < (double)OverSold))
+            else if ((avgDF <= avgDS) && ((Math.Abs(avgDF - avgDS) < ProximityFactor)) && (avgDS < OverSold) && (avgDF < OverSold))
             {
                 prevCode = 3;
                 data[barNum - 1].prevCode = prevCode;
@@ -279,21 +279,21 @@ namespace IxmeVan
                 return 4;
             }
 
-            else if ((avgDF < avgDS) && (avgDF >= (double)OverSold))
+            else if ((avgDF < avgDS) && (avgDF >= OverSold))
             {
                 prevCode = -1;
                 data[barNum - 1].prevCode = prevCode;
 
                 return -1;
             }
-            else if ((avgDF < avgDS) && ((avgDS - avgDF) >= (double)ProximityFactor))
+            else if ((avgDF < avgDS) && ((avgDS - avgDF) >= ProximityFactor))
             {
                 prevCode = -2;
                 data[barNum - 1].prevCode = prevCode;
 
                 return -2;
             }
-            else if ((avgDF >= avgDS) && ((Math.Abs(avgDF - avgDS) < (double)ProximityFactor)) && (avgDS > (double)OverBought) && (avgDF > (double)OverBought))
+            else if ((avgDF >= avgDS) && ((Math.Abs(avgDF - avgDS) < ProximityFactor)) && (avgDS > OverBought) && (avgDF > OverBought))
             {
                 prevCode = -3;
                 data[barNum - 1].prevCode = prevCode;
@@ -321,10 +321,10 @@ namespace IxmeVan
                 P2 = data.Count - 3,
                 P3 = data.Count - 4;
 
-            int bn = (int)Math.Min(multiplier * length, barNum) - 1;
+            int bn = Math.Min(multiplier * length, barNum) - 1;
 
-            double b_low = (double)data[barNum - 1].Low;
-            double b_high = (double)data[barNum - 1].High;
+            double b_low = data[barNum - 1].Low;
+            double b_high = data[barNum - 1].High;
 
             if (b_low <= 0)
             {
@@ -347,10 +347,10 @@ namespace IxmeVan
             startIndex = data.Count - 1 - bn;
             for (int L = startIndex; L <= data.Count - 1; L++)
             {
-                if ((double)data[L].Low < b_low)
-                    b_low = (double)data[L].Low;
-                if ((double)data[L].High > b_high)
-                    b_high = (double)data[L].High;
+                if (data[L].Low < b_low)
+                    b_low = data[L].Low;
+                if (data[L].High > b_high)
+                    b_high = data[L].High;
             }
 
             double TDF, TDS, avgDS, avgDF;
@@ -385,17 +385,17 @@ namespace IxmeVan
             {
                 return -42;
             }
-            else if ((avgDF > avgDS) && (avgDF >= (double)OverSold))
+            else if ((avgDF > avgDS) && (avgDF >= OverSold))
             {
                 prevCode = 1;
                 return 1;
             }
-            else if ((avgDF > avgDS) && ((avgDF - avgDS) >= (double)ProximityFactor))
+            else if ((avgDF > avgDS) && ((avgDF - avgDS) >= ProximityFactor))
             {
                 prevCode = 2;
                 return 2;
             }
-            else if ((avgDF <= avgDS) && ((Math.Abs(avgDF - avgDS) < (double)ProximityFactor)) && (avgDS < (double)OverSold) && (avgDF < (double)OverSold))
+            else if ((avgDF <= avgDS) && ((Math.Abs(avgDF - avgDS) < ProximityFactor)) && (avgDS < OverSold) && (avgDF < OverSold))
             {
                 prevCode = -3;
                 return -3;
@@ -406,17 +406,17 @@ namespace IxmeVan
                 return -4;
             }
 
-            else if ((avgDF < avgDS) && (avgDF <= (double)OverBought))
+            else if ((avgDF < avgDS) && (avgDF <= OverBought))
             {
                 prevCode = -1;
                 return -1;
             }
-            else if ((avgDF < avgDS) && ((avgDS - avgDF) >= (double)ProximityFactor))
+            else if ((avgDF < avgDS) && ((avgDS - avgDF) >= ProximityFactor))
             {
                 prevCode = -2;
                 return -2;
             }
-            else if (((Math.Abs(avgDF - avgDS) < (double)ProximityFactor)) && (avgDS > (double)OverBought) && (avgDF > (double)OverBought))
+            else if (((Math.Abs(avgDF - avgDS) < ProximityFactor)) && (avgDS > OverBought) && (avgDF > OverBought))
             {
                 prevCode = 3;
                 return 3;
@@ -443,9 +443,9 @@ namespace IxmeVan
             int P3 = data.Count-4;
             // When barNum is below the window size, startIndex is 0. For example, with window 27
             // at bar 5, bn is 4 and the loop runs over indexes 0 to 4.
-            int bn = (int)Math.Min(multiplier * length, barNum) - 1;
-            double b_low = (double)data[barNum - 1].Low;
-            double b_high = (double)data[barNum - 1].High;
+            int bn = Math.Min(multiplier * length, barNum) - 1;
+            double b_low = data[barNum - 1].Low;
+            double b_high = data[barNum - 1].High;
 
             if (b_low <= 0)
             {
@@ -464,10 +464,10 @@ namespace IxmeVan
             startIndex = ((barNum - 1) - bn);
             for (int K = startIndex; K <= barNum - 1; K++)
             {
-                if ((double)data[K].Low < b_low)
-                    b_low = (double)data[K].Low;
-                if ((double)data[K].High > b_high)
-                    b_high = (double)data[K].High;
+                if (data[K].Low < b_low)
+                    b_low = data[K].Low;
+                if (data[K].High > b_high)
+                    b_high = data[K].High;
             }
 
             double range = b_high - b_low;
@@ -503,10 +503,8 @@ namespace IxmeVan
             {
                    for (int R = (barNum - 1); R > ((barNum - 1) - lenCalc); R--)
                    {
-                       double ads = forceFloatRange(data[R].TDS);
-                       double adf = forceFloatRange(data[R].TDF);
-                       avgDS += ads;
-                       avgDF += adf;
+                       avgDS += forceFloatRange(data[R].TDS);
+                       avgDF += forceFloatRange(data[R].TDF);
                    }
                 avgDS /= lenCalc;
                 avgDF /= lenCalc;
@@ -557,13 +555,13 @@ namespace IxmeVan
         {
             if (val > 0)
             {
-                val = (double)Math.Min(val, Single.MaxValue);
-                val = (double)Math.Max(val, Single.MinValue);
+                val = Math.Min(val, Single.MaxValue);
+                val = Math.Max(val, Single.MinValue);
             }
             else if (val < 0)
             {
-                val = (double)Math.Max(val, Single.MinValue);
-                val = (double)Math.Min(val, Single.MaxValue);
+                val = Math.Max(val, Single.MinValue);
+                val = Math.Min(val, Single.MaxValue);
             }
             return val;
         }

@@ -6,9 +6,9 @@ using CQG.Operators;
 namespace ZalnoVio
 {
     /// <summary>
-    /// The eleven @ slots are positional. The operator reads High, Low and Close from slots 1 to 3,
-    /// month, day, year, hour and minute from 4 to 8, the time value from 9 and the index from 10,
-    /// and it treats slot 0 as the "Date" input.
+    /// The eleven @ slots are positional. The operator reads Open, High, Low and Close from slots 0
+    /// to 3, month, day, year, hour and minute from 4 to 8, the time value from 9 and the index
+    /// from 10.
     /// </summary>
     [CQGOperatorAttribute("WellaNixFunc(@, @, @, @, @, @, @, @, @, @, @, Length, Multiplier, OverBought, OverSold, ProximityFactor) : [curve1, curve2]", FillInvalids = false)]
     public class WellaNixFuncOperator : IOperator
@@ -70,7 +70,7 @@ namespace ZalnoVio
             _barsRebuilder = i_barsRebuilder;
             
 
-            return Convert.ToInt32(multiplier * length);
+            return multiplier * length;
         }
 
         /// <summary>
@@ -122,18 +122,18 @@ namespace ZalnoVio
         /// </summary>
         public void Calculate(IList<double>[] i_inputs, double[] io_outputs, ref IDeepCloneable io_state, IList<object> io_primitives)
         {
-            var DateMulti = i_inputs[0];
+            var OpenMulti = i_inputs[0];
             var HighMulti = i_inputs[1];
             var LowMulti = i_inputs[2];
             var CloseMulti = i_inputs[3];
 
             // If all four price inputs are NaN on the last or the first bar, the call returns and
             // leaves the outputs untouched.
-            if (double.IsNaN(DateMulti.Last()) && double.IsNaN(HighMulti.Last()) && double.IsNaN(LowMulti.Last()) && double.IsNaN(CloseMulti.Last()))
+            if (double.IsNaN(OpenMulti.Last()) && double.IsNaN(HighMulti.Last()) && double.IsNaN(LowMulti.Last()) && double.IsNaN(CloseMulti.Last()))
             {
                 return;
             }
-            if (double.IsNaN(DateMulti.First()) && double.IsNaN(HighMulti.First()) && double.IsNaN(LowMulti.First()) && double.IsNaN(CloseMulti.First()))
+            if (double.IsNaN(OpenMulti.First()) && double.IsNaN(HighMulti.First()) && double.IsNaN(LowMulti.First()) && double.IsNaN(CloseMulti.First()))
             {
                 return;
             }
@@ -156,10 +156,10 @@ namespace ZalnoVio
                 state.BarsDateIndex = new List<KPFDrawObjects>();
                 prevBarNum = 0;
 
-                for (int i = 0; i < DateMulti.Count(); i++)
+                for (int i = 0; i < OpenMulti.Count(); i++)
                 {
                     // An invalid bar (invalids are not filled) has NaN for every input and is no bar.
-                    if (double.IsNaN(DateMulti[i]) && double.IsNaN(HighMulti[i]) && double.IsNaN(LowMulti[i]) && double.IsNaN(CloseMulti[i]))
+                    if (double.IsNaN(OpenMulti[i]) && double.IsNaN(HighMulti[i]) && double.IsNaN(LowMulti[i]) && double.IsNaN(CloseMulti[i]))
                     {
                         continue;
                     }
@@ -177,7 +177,6 @@ namespace ZalnoVio
                     // position in BarsDateIndex. The calculator looks up its own list with that
                     // number, so the two lists must stay aligned.
                     state.mPermF.loadData((float)HighMulti[i], (float)LowMulti[i], (float)CloseMulti[i], (barNum + 1));
-                    perm = 0;
                     perm = state.mPermF.permls96C((barNum + 1));
 
                     // -42 means there is not yet enough history, and both curves are drawn blank.
@@ -225,7 +224,6 @@ namespace ZalnoVio
                 state.BarsDateIndex[barNum].CQGBarDate = _year1900 + TimeSpan.FromMinutes(i_inputs[9].Last());
 
                 state.mPermF.loadData((float)HighMulti.Last(), (float)LowMulti.Last(), (float)CloseMulti.Last(), (barNum + 1));
-                perm = 0;
                 perm = state.mPermF.permls96C((barNum + 1));
 
                 if (perm == -42)
