@@ -44,9 +44,9 @@ namespace GardaVex
 
 
             // The curve named PermD shows curve3, which the operator fills from PermSto.PermD.
-            StudyOutputDefinition PermD1 = studyDef.Outputs.Add("PermD",
+            StudyOutputDefinition permD = studyDef.Outputs.Add("PermD",
                 "WellaNixSto(Open(Input), High(Input), Low(Input), Close(Input), Month(Input), Day(Input), Year(Input), Hour(Input), Minute(Input), TimeOf(Input), TimeOf(Input):index, Length, Multiplier, OverBought, OverSold):curve3");
-            IStudyCurveDefinition permDCurveDef = studyDef.Curves.Add("PermD", PermD1);
+            IStudyCurveDefinition permDCurveDef = studyDef.Curves.Add("PermD", permD);
             studyDef.Layout["Display", "PermD", "Color"] = permDCurveDef.AddColorParameter(Color.Black, 0);
             studyDef.Layout["Display", "PermD", "Weight"] = permDCurveDef.AddWeightParameter(0.7);
             studyDef.Layout["Display", "PermD", "Display"] = permDCurveDef.AddCurveTypeParameter(CurveType.Line, null);
@@ -55,9 +55,9 @@ namespace GardaVex
 
             // PermK reads curve4; it is the only curve not drawn in black, so it stands out from
             // PermD and the two flat levels.
-            StudyOutputDefinition PermK1 = studyDef.Outputs.Add("PermK",
+            StudyOutputDefinition permK = studyDef.Outputs.Add("PermK",
                 "WellaNixSto(Open(Input), High(Input), Low(Input), Close(Input), Month(Input), Day(Input), Year(Input), Hour(Input), Minute(Input), TimeOf(Input), TimeOf(Input):index, Length, Multiplier, OverBought, OverSold):curve4");
-            IStudyCurveDefinition permKCurveDef = studyDef.Curves.Add("PermK", PermK1);
+            IStudyCurveDefinition permKCurveDef = studyDef.Curves.Add("PermK", permK);
             studyDef.Layout["Display", "PermK", "Color"] = permKCurveDef.AddColorParameter(Color.Purple, 0);
             studyDef.Layout["Display", "PermK", "Weight"] = permKCurveDef.AddWeightParameter(0.7);
             studyDef.Layout["Display", "PermK", "Display"] = permKCurveDef.AddCurveTypeParameter(CurveType.Line, null);

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CQG.Operators;
-using GardaVex;
 
 
 #endregion
@@ -72,7 +71,7 @@ namespace GardaVex
             public object DeepClone()
             {
                 return
-                    new WellaNixStoOperator.State()
+                    new State()
                     {
                         BarsDateIndex = BarsDateIndex,
                         mPermSto = mPermSto
@@ -80,7 +79,7 @@ namespace GardaVex
             }
 
 
-            public List<WellaNixStoOperator.KPSDrawObjects> BarsDateIndex = new List<WellaNixStoOperator.KPSDrawObjects>();
+            public List<KPSDrawObjects> BarsDateIndex = new List<KPSDrawObjects>();
 
             public WellaNix.PermSto mPermSto;
 
@@ -151,7 +150,7 @@ namespace GardaVex
 
             // Tells the platform how much history to supply: twice the raw lookback, 9*3*2 = 54
             // bars with the defaults.
-            return Convert.ToInt32((multiplier * length) * 2);
+            return (multiplier * length) * 2;
         }
 
 
@@ -287,10 +286,10 @@ namespace GardaVex
                 state.mPermSto.loadData((float)High.Last(), (float)Low.Last(), (float)Close.Last(), barNum + 1);
                 if (state.mPermSto.kperm((float)High.Last(), (float)Low.Last(), (float)Close.Last(), barNum + 1))
                 {
-                    state.BarsDateIndex[barNum].overBought = (double)overBought;
-                    state.BarsDateIndex[barNum].overSold = (double)overSold;
-                    state.BarsDateIndex[barNum].PermD = (double)state.mPermSto.PermD;
-                    state.BarsDateIndex[barNum].PermK = (double)state.mPermSto.PermK;
+                    state.BarsDateIndex[barNum].overBought = overBought;
+                    state.BarsDateIndex[barNum].overSold = overSold;
+                    state.BarsDateIndex[barNum].PermD = state.mPermSto.PermD;
+                    state.BarsDateIndex[barNum].PermK = state.mPermSto.PermK;
                 }
             }
 

@@ -100,7 +100,7 @@ namespace WellaNix
             int i = 0;
             // Window of Length*Multiplier bars, cut down to the bars that exist; barNum 5 with 27
             // gives indices 0 to 4.
-            int FieldRef = Math.Min(multiplier * length, barNum) - 1;
+            int barsBack = Math.Min(multiplier * length, barNum) - 1;
             double lowest = low;
             double highest = high;
 
@@ -121,16 +121,16 @@ namespace WellaNix
 
             // Relies on data[i] sitting at index BarNum-1, which loadData keeps by numbering bars
             // in sequence.
-            for (i = (barNum - 1) - FieldRef; i <= barNum - 1; i++)
+            for (i = (barNum - 1) - barsBack; i <= barNum - 1; i++)
             {
                 if (data[i].Low < lowest) lowest = data[i].Low;
                 if (data[i].High > highest) highest = data[i].High;
             }
 
-            double Divisor = highest - lowest;
+            double range = highest - lowest;
             // Floor of 0.01 on the range avoids dividing by zero when High equals Low across the
             // window; close at the low gives 0, at the high 100.
-            double fastK = ForceFloatRange(100 * (close - lowest) / Math.Max(Divisor, 0.01));
+            double fastK = ForceFloatRange(100 * (close - lowest) / Math.Max(range, 0.01));
             double fastD = fastK;
             double slowK = fastK;
 
@@ -151,21 +151,21 @@ namespace WellaNix
             data[barNum - 1].TDS = (float)slowK;
             double sumDS = 0;
             double sumDF = 0;
-            int FieldRef2 = 0;
+            int smoothLength = 0;
 
             // Smoothing window is the smaller of Length and 2*Multiplier: 6 with the defaults;
             // before that many bars the sums stay 0.
-            FieldRef2 = Math.Min(length, 2 * multiplier);
+            smoothLength = Math.Min(length, 2 * multiplier);
 
-            if (barNum >= FieldRef2)
+            if (barNum >= smoothLength)
             {
-                for (int j = (barNum - 1); j > (barNum - 1 - FieldRef2) ; j--)
+                for (int j = (barNum - 1); j > (barNum - 1 - smoothLength) ; j--)
                 {
                     sumDS = sumDS + ForceFloatRange(data[j].TDS);
                     sumDF = sumDF + ForceFloatRange(data[j].TDF);
                 }
-                sumDS = sumDS / FieldRef2;
-                sumDF = sumDF / FieldRef2;
+                sumDS = sumDS / smoothLength;
+                sumDF = sumDF / smoothLength;
             }
 
             data[barNum - 1].High = high;
