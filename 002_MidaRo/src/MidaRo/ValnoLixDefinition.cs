@@ -21,42 +21,42 @@ namespace MidaRo
 			var output = studyDefinition.Outputs.Add("KCD_HistoVal", "ValnoLix(Open(@), High(@), Low(@), Close(@), Month(@), Day(@), Year(@), Hour(@), Minute(@), TimeOf(@), BridgeFilter, ShortCycle, LongCycle, NumBars, PeakFilter, PeakFixed, PeakStdDev, ShowAllDivs, SlopeFilter, Tolerance, DrawPrimatives):curve1");
 
 			// create curves
-			var studyCurveDef5 = studyDefinition.Curves.Add("KCD_Divergence", output);
+			var kcdCurveDef = studyDefinition.Curves.Add("KCD_Divergence", output);
 			// Only curve1 of the operator's five outputs gets a curve here; curve2 to curve5 are
 			// computed but not shown.
-			studyDefinition.Layout["Display", "KCD_Divergence", "Color"] = studyCurveDef5.AddColorParameter(Color.DarkGreen, 0);           // Color
-			studyDefinition.Layout["Display", "KCD_Divergence", "Weight"] = studyCurveDef5.AddWeightParameter(0.7);                      // StudyCurve Weight
-			studyDefinition.Layout["Display", "KCD_Divergence", "Display"] = studyCurveDef5.AddCurveTypeParameter(CurveType.Bar, null); // StudyCurve display type
+			studyDefinition.Layout["Display", "KCD_Divergence", "Color"] = kcdCurveDef.AddColorParameter(Color.DarkGreen, 0);           // Color
+			studyDefinition.Layout["Display", "KCD_Divergence", "Weight"] = kcdCurveDef.AddWeightParameter(0.7);                      // StudyCurve Weight
+			studyDefinition.Layout["Display", "KCD_Divergence", "Display"] = kcdCurveDef.AddCurveTypeParameter(CurveType.Bar, null); // StudyCurve display type
 
 			// Each range is 0 to 1000, so zero is allowed and the operator has to cope with a zero
 			// cycle or bar count.
-			StudyParameterDefinition studyParam2 = studyDefinition.Parameters.AddInt("BridgeFilter", 2, 0, 1000);
-			StudyParameterDefinition studyParam3 = studyDefinition.Parameters.AddInt("ShortCycle", 8, 0, 1000);
-			StudyParameterDefinition studyParam4 = studyDefinition.Parameters.AddInt("LongCycle", 65, 0, 1000);
-			StudyParameterDefinition studyParam5 = studyDefinition.Parameters.AddInt("NumBars", 55, 0, 1000);
-			StudyParameterDefinition studyParam6 = studyDefinition.Parameters.AddFloat("PeakFilter", 15, 0, 1000);
-			StudyParameterDefinition studyParam7 = studyDefinition.Parameters.AddFloat("PeakFixed", 90, 0, 1000);
-			StudyParameterDefinition studyParam8 = studyDefinition.Parameters.AddFloat("PeakStdDev", 2, 0, 1000);
+			StudyParameterDefinition bridgeFilterParam = studyDefinition.Parameters.AddInt("BridgeFilter", 2, 0, 1000);
+			StudyParameterDefinition shortCycleParam = studyDefinition.Parameters.AddInt("ShortCycle", 8, 0, 1000);
+			StudyParameterDefinition longCycleParam = studyDefinition.Parameters.AddInt("LongCycle", 65, 0, 1000);
+			StudyParameterDefinition numBarsParam = studyDefinition.Parameters.AddInt("NumBars", 55, 0, 1000);
+			StudyParameterDefinition peakFilterParam = studyDefinition.Parameters.AddFloat("PeakFilter", 15, 0, 1000);
+			StudyParameterDefinition peakFixedParam = studyDefinition.Parameters.AddFloat("PeakFixed", 90, 0, 1000);
+			StudyParameterDefinition peakStdDevParam = studyDefinition.Parameters.AddFloat("PeakStdDev", 2, 0, 1000);
 			// Check parameters arrive at the operator as integer text; it reads exactly 1 as
 			// checked.
-			StudyParameterDefinition studyParam9 = studyDefinition.Parameters.AddCheck("ShowAllDivs", false);
-			StudyParameterDefinition studyParam10 = studyDefinition.Parameters.AddFloat("SlopeFilter", 0.01, 0, 1000);
-			StudyParameterDefinition studyParam11 = studyDefinition.Parameters.AddInt("Tolerance", 2, 0, 1000);
-			StudyParameterDefinition studyParam12 = studyDefinition.Parameters.AddCheck("DrawPrimatives", true);
+			StudyParameterDefinition showAllDivsParam = studyDefinition.Parameters.AddCheck("ShowAllDivs", false);
+			StudyParameterDefinition slopeFilterParam = studyDefinition.Parameters.AddFloat("SlopeFilter", 0.01, 0, 1000);
+			StudyParameterDefinition toleranceParam = studyDefinition.Parameters.AddInt("Tolerance", 2, 0, 1000);
+			StudyParameterDefinition drawPrimitivesParam = studyDefinition.Parameters.AddCheck("DrawPrimatives", true);
 
 			// Each layout key must match the parameter name exactly, because the operator looks
 			// the values up by those names.
-			studyDefinition.Layout["", "BridgeFilter"] = studyParam2;
-			studyDefinition.Layout["", "ShortCycle"] = studyParam3;
-			studyDefinition.Layout["", "LongCycle"] = studyParam4;
-			studyDefinition.Layout["", "NumBars"] = studyParam5;
-			studyDefinition.Layout["", "PeakFilter"] = studyParam6;
-			studyDefinition.Layout["", "PeakFixed"] = studyParam7;
-			studyDefinition.Layout["", "PeakStdDev"] = studyParam8;
-			studyDefinition.Layout["", "ShowAllDivs"] = studyParam9;
-			studyDefinition.Layout["", "SlopeFilter"] = studyParam10;
-			studyDefinition.Layout["", "Tolerance"] = studyParam11;
-			studyDefinition.Layout["", "DrawPrimatives"] = studyParam12;
+			studyDefinition.Layout["", "BridgeFilter"] = bridgeFilterParam;
+			studyDefinition.Layout["", "ShortCycle"] = shortCycleParam;
+			studyDefinition.Layout["", "LongCycle"] = longCycleParam;
+			studyDefinition.Layout["", "NumBars"] = numBarsParam;
+			studyDefinition.Layout["", "PeakFilter"] = peakFilterParam;
+			studyDefinition.Layout["", "PeakFixed"] = peakFixedParam;
+			studyDefinition.Layout["", "PeakStdDev"] = peakStdDevParam;
+			studyDefinition.Layout["", "ShowAllDivs"] = showAllDivsParam;
+			studyDefinition.Layout["", "SlopeFilter"] = slopeFilterParam;
+			studyDefinition.Layout["", "Tolerance"] = toleranceParam;
+			studyDefinition.Layout["", "DrawPrimatives"] = drawPrimitivesParam;
 
 			studyDefinition.Enablement = new StudyDefinition.StudyEnablement(17, 34);
 			return studyDefinition;

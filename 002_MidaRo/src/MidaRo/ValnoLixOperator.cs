@@ -39,12 +39,12 @@ namespace MidaRo
 		private int sensitivity = 50;
 
 		private Boolean showAllDivs;
-		private Boolean drawPrimatives;
+		private Boolean drawPrimitives;
 
 		private bool peakPivotInsides = false;
 		private double MinMomValue = 15;
-		private Boolean temp_ConsiderInsides = true;
-		private Boolean temp_useOutsideRule = true;
+		private Boolean considerInsides = true;
+		private Boolean useOutsideRule = true;
 		int bridgePeaks;
 		Boolean UseBridgeRules = true;
 
@@ -86,7 +86,7 @@ namespace MidaRo
 			parsed = Int32.TryParse(i_params["ShowAllDivs"], out showIndex);
 			if (!parsed) throw new Exception("ShowAllDivs cannot be parsed");
 			// Any value other than 1, including 0 or 2, counts as unchecked.
-			showAllDivs = showIndex == 1 ? true : false;
+			showAllDivs = showIndex == 1;
 
 			parsed = Double.TryParse(i_params["SlopeFilter"], out slopeFilter);
 			if (!parsed) throw new Exception("SlopeFilter cannot be parsed");
@@ -97,7 +97,7 @@ namespace MidaRo
 			showIndex = 0;
 			parsed = Int32.TryParse(i_params["DrawPrimatives"], out showIndex);
 			if (!parsed) throw new Exception("Draw Primatives cannot be parsed");
-			drawPrimatives = showIndex == 1 ? true : false;
+			drawPrimitives = showIndex == 1;
 
 			barNum = 0;
 			prevBarNum = 0;
@@ -141,8 +141,8 @@ namespace MidaRo
 			DateTime barDate = new DateTime((Int32)year.Last(), (Int32)month.Last(), (Int32)day.Last(), (Int32)hour.Last(), (Int32)min.Last(), 0);
 
 			State state = io_state as State;
-			double oldDivVal = 0;
-			double HistoPeakS = 0;
+			double divergenceSignal = 0;
+			double histoPeakSignal = 0;
 			double histoPeakValue = 0;
 			double peakOut = 0;
 
@@ -156,7 +156,7 @@ namespace MidaRo
 				state.mKCD =
 				  new KCD(
 					pivotSize,
-					temp_ConsiderInsides,
+					considerInsides,
 					bridgePeaks,
 					bridgePivot,
 					shortCycle,
@@ -171,7 +171,7 @@ namespace MidaRo
 					bridgeFilter,
 					MinMomStdDev,
 					peakFilter,
-					temp_useOutsideRule,
+					useOutsideRule,
 					bridgeFilter,
 					UseBridgeRules
 				  );
@@ -294,8 +294,8 @@ namespace MidaRo
 							// none; it is used to index BarsDateIndex and as the chart offset.
 							if (state.mKCD.KcdMP != -1.0)
 							{
-								double KXKCDValue = (state.BarsDateIndex[(int)barNum - (int)state.mKCD.KcdMP].KXKCD);
-								Int32 i = (Int32)state.mKCD.KcdMP;
+								double KXKCDValue = (state.BarsDateIndex[barNum - state.mKCD.KcdMP].KXKCD);
+								Int32 i = state.mKCD.KcdMP;
 								if (KXKCDValue < 0)
 								{
 									// The K label is pushed 40% beyond a negative value and 20%
@@ -308,12 +308,12 @@ namespace MidaRo
 									if (((state.BarsDateIndex[barNum].Open <= state.BarsDateIndex[barNum].Close)))
 									{
 										htf.TextColor = Color.Red;
-										HistoPeakS = 2;
+										histoPeakSignal = 2;
 									}
 									else
 									{
 										htf.TextColor = Color.Gray;
-										HistoPeakS = 1;
+										histoPeakSignal = 1;
 									}
 									htf.SizeFactorMultiplier = 1.5;
 									io_primitives.Add(htf);
@@ -326,12 +326,12 @@ namespace MidaRo
 									if (((state.BarsDateIndex[barNum].Open >= state.BarsDateIndex[barNum].Close)))
 									{
 										htf.TextColor = Color.Red;
-										HistoPeakS = -2;
+										histoPeakSignal = -2;
 									}
 									else
 									{
 										htf.TextColor = Color.Gray;
-										HistoPeakS = -1;
+										histoPeakSignal = -1;
 									}
 									htf.SizeFactorMultiplier = 1.5;
 									io_primitives.Add(htf);
@@ -345,13 +345,13 @@ namespace MidaRo
 								{
 									// Divergence bounds come back 1-based and are changed to list
 									// indexes here; chart offsets are measured back from barNum.
-									int startDiv = (int)state.mKCD.DivergeHStart - 1;
-									int endDiv = (int)state.mKCD.DivergeHEnd - 1;
-									ChartPosition lineEnd = new ChartPosition(new ChartTime(-(barNum - startDiv)), state.BarsDateIndex[startDiv].KXKCD);
-									ChartPosition lineStart = new ChartPosition(new ChartTime(-(barNum - endDiv)), state.BarsDateIndex[endDiv].KXKCD);
+									int startDiv = state.mKCD.DivergeHStart - 1;
+									int endDiv = state.mKCD.DivergeHEnd - 1;
+									ChartPosition divStartPos = new ChartPosition(new ChartTime(-(barNum - startDiv)), state.BarsDateIndex[startDiv].KXKCD);
+									ChartPosition divEndPos = new ChartPosition(new ChartTime(-(barNum - endDiv)), state.BarsDateIndex[endDiv].KXKCD);
 									LinePrimitive divLine = new LinePrimitive();
-									divLine.Point1 = lineEnd;
-									divLine.Point2 = lineStart;
+									divLine.Point1 = divStartPos;
+									divLine.Point2 = divEndPos;
 									// Solid pen (style 0) when the bar agrees with the divergence,
 									// dashed (style 1) otherwise; outputs 2 and 1, or -2 and -1
 									// for positive ones.
@@ -360,13 +360,13 @@ namespace MidaRo
 									divLine.EndsInPoint2 = true;
 									if ((ocCondition))
 									{
-										divLine.Pen = new PrimitivePen(System.Drawing.Color.Red, 0, 1.0);
-										oldDivVal = 2;
+										divLine.Pen = new PrimitivePen(Color.Red, 0, 1.0);
+										divergenceSignal = 2;
 									}
 									else
 									{
-										divLine.Pen = new PrimitivePen(System.Drawing.Color.Red, 1, 1.0);
-										oldDivVal = 1;
+										divLine.Pen = new PrimitivePen(Color.Red, 1, 1.0);
+										divergenceSignal = 1;
 									}
 
 									io_primitives.Add(divLine);
@@ -374,25 +374,25 @@ namespace MidaRo
 
 								if (state.mKCD.PosD == true && !state.mKCD.IsBridging)
 								{
-									int startDiv = (int)state.mKCD.DivergeHStart - 1;
-									int endDiv = (int)state.mKCD.DivergeHEnd - 1;
-									ChartPosition lineEnd = new ChartPosition(new ChartTime(-(barNum - startDiv)), state.BarsDateIndex[startDiv].KXKCD);
-									ChartPosition lineStart = new ChartPosition(new ChartTime(-(barNum - endDiv)), state.BarsDateIndex[endDiv].KXKCD);
+									int startDiv = state.mKCD.DivergeHStart - 1;
+									int endDiv = state.mKCD.DivergeHEnd - 1;
+									ChartPosition divStartPos = new ChartPosition(new ChartTime(-(barNum - startDiv)), state.BarsDateIndex[startDiv].KXKCD);
+									ChartPosition divEndPos = new ChartPosition(new ChartTime(-(barNum - endDiv)), state.BarsDateIndex[endDiv].KXKCD);
 									LinePrimitive divLine = new LinePrimitive();
-									divLine.Point1 = lineEnd;
-									divLine.Point2 = lineStart;
+									divLine.Point1 = divStartPos;
+									divLine.Point2 = divEndPos;
 									var ocCondition = (state.BarsDateIndex[barNum].Open >= state.BarsDateIndex[barNum].Close);
 									divLine.EndsInPoint1 = true;
 									divLine.EndsInPoint2 = true;
 									if ((ocCondition))
 									{
-										divLine.Pen = new PrimitivePen(System.Drawing.Color.Red, 0, 1.0);
-										oldDivVal = -2;
+										divLine.Pen = new PrimitivePen(Color.Red, 0, 1.0);
+										divergenceSignal = -2;
 									}
 									else
 									{
-										divLine.Pen = new PrimitivePen(System.Drawing.Color.Red, 1, 1.0);
-										oldDivVal = -1;
+										divLine.Pen = new PrimitivePen(Color.Red, 1, 1.0);
+										divergenceSignal = -1;
 									}
 
 									io_primitives.Add(divLine);
@@ -406,13 +406,13 @@ namespace MidaRo
 
 			// With drawing switched off, marks are still computed but all primitives are dropped;
 			// the output values are unchanged.
-			if (drawPrimatives == false)
+			if (drawPrimitives == false)
 				io_primitives.Clear();
 			
 			// Outputs 1 to 4 are set only on the update that produced a mark and are 0 otherwise.
 			io_outputs[0] = state.BarsDateIndex[barNum].KXKCD;			// Primary KCD Value
-			io_outputs[1] = oldDivVal;									//  S1
-			io_outputs[2] = HistoPeakS;									//  S2
+			io_outputs[1] = divergenceSignal;									//  S1
+			io_outputs[2] = histoPeakSignal;									//  S2
 			io_outputs[3] = histoPeakValue;								//  S3 - HistoPeak value			
 			io_outputs[4] = peakOut;                                    //  S4 - HistoPeakOut value
 		}
