@@ -31,9 +31,9 @@ namespace QuataNix
         private double peakStdDev;
         private double slopeFilter;
         private bool showAllDivs = false;
-        private bool temp_ConsiderInsides = true;
-        private bool drawPrimatives = true;
-        private bool temp_useOutsideRule = true;
+        private bool considerInsides = true;
+        private bool drawPrimitives = true;
+        private bool useOutsideRule = true;
         private bool UseBridgeRules = true;
         private int bridgePeaks = 0;
         private double temp_minHistoValue = 0;
@@ -84,14 +84,14 @@ namespace QuataNix
             {
                 throw new Exception("PeakStdDev cannot be parsed");
             }
-            int tempR = 0;
-            parseSuccess = int.TryParse(i_params["ShowAllDivs"], out tempR);
+            int checkValue = 0;
+            parseSuccess = int.TryParse(i_params["ShowAllDivs"], out checkValue);
             if (!parseSuccess)
             {
                 throw new Exception("ShowAllDivs cannot be parsed");
             }
             // Any value other than 1, including 0 or 2, turns the option off.
-            showAllDivs = tempR == 1 ? true : false;
+            showAllDivs = checkValue == 1;
             parseSuccess = double.TryParse(i_params["SlopeFilter"], out slopeFilter);
             if (!parseSuccess)
             {
@@ -102,13 +102,13 @@ namespace QuataNix
             {
                 throw new Exception("Tolerance cannot be parsed");
             }
-            tempR = 0;
-            parseSuccess = int.TryParse(i_params["DrawPrimatives"], out tempR);
+            checkValue = 0;
+            parseSuccess = int.TryParse(i_params["DrawPrimatives"], out checkValue);
             if (!parseSuccess)
             {
                 throw new Exception("Draw Primatives cannot be parsed");
             }
-            drawPrimatives = tempR == 1 ? true : false;
+            drawPrimitives = checkValue == 1;
 
             barNum = 0;
             prevBarNum = 0;
@@ -149,11 +149,11 @@ namespace QuataNix
             if (s == null)
             {
                 s = new State();
-                s.mKPO = new DalraTra.KPO(pivotSize, temp_ConsiderInsides, bridgePeaks, bridgePivot, 
+                s.mKPO = new KPO(pivotSize, considerInsides, bridgePeaks, bridgePivot, 
                                         shortCycle, longCycle, tolerance, numBars, (float)slopeFilter, 
-                                        sensitivity, (float)lineOfSight * 100f, (float)peakStdDev, 
+                                        sensitivity, lineOfSight * 100f, (float)peakStdDev, 
                                         percent, (float)peakFixed, bridgeFilter, peakFilter, 
-                                        temp_useOutsideRule, bridgeFilter, UseBridgeRules);
+                                        useOutsideRule, bridgeFilter, UseBridgeRules);
                 s.BarsDateIndex = new List<KPODrawObjects>();
                 prevBarNum = 0;
 
@@ -229,8 +229,8 @@ namespace QuataNix
                             if (s.mKPO.HPeak)
                             {
                                 LinePrimitive lp = new LinePrimitive();
-                                lp.Point1 = new ChartPosition(new ChartTime(-1), (double)0);
-                                lp.Point2 = new ChartPosition(new ChartTime(-1), (double)s.mKPO.HPeakValue);
+                                lp.Point1 = new ChartPosition(new ChartTime(-1), 0);
+                                lp.Point2 = new ChartPosition(new ChartTime(-1), s.mKPO.HPeakValue);
                                 lp.EndsInPoint1 = true;
                                 lp.EndsInPoint2 = true;
                                 lp.Pen = new PrimitivePen(Color.Black, 0, 1.0);
@@ -244,13 +244,13 @@ namespace QuataNix
                             // ChartTime offset.
                             if (s.mKPO.PeakOutHisto != -1)
                             {
-                                double KXPOPeak = s.BarsDateIndex[barNum - (int)s.mKPO.PeakOutHisto].KXPO;
-                                int go = (int)s.mKPO.PeakOutHisto;
+                                double KXPOPeak = s.BarsDateIndex[barNum - s.mKPO.PeakOutHisto].KXPO;
+                                int peakOffset = s.mKPO.PeakOutHisto;
                                 if (KXPOPeak < 0)
                                 {
                                     // Below zero, the label is pushed 40% further out. A peak of
                                     // -10 puts the "P" at -14.
-                                    var cp = new ChartPosition(new ChartTime(-go), KXPOPeak + KXPOPeak * 0.4);
+                                    var cp = new ChartPosition(new ChartTime(-peakOffset), KXPOPeak + KXPOPeak * 0.4);
                                     var tp = new TextPrimitive("P", cp);
                                     if (s.BarsDateIndex[barNum].Open <= s.BarsDateIndex[barNum].Close)
                                     {
@@ -273,7 +273,7 @@ namespace QuataNix
                                 {
                                     // Above zero, the offset is 20%. A peak of 10 puts the "P" at
                                     // 12.
-                                    var cp = new ChartPosition(new ChartTime(-go), KXPOPeak + KXPOPeak * 0.2);
+                                    var cp = new ChartPosition(new ChartTime(-peakOffset), KXPOPeak + KXPOPeak * 0.2);
                                     var tp = new TextPrimitive("P", cp);
                                     if (s.BarsDateIndex[barNum].Open >= s.BarsDateIndex[barNum].Close)
                                     {
@@ -298,8 +298,8 @@ namespace QuataNix
                                     // The engine's divergence bounds are 1-based bar numbers, so 1
                                     // is subtracted to index BarsDateIndex. Each point's ChartTime
                                     // is its distance back from the current bar.
-                                    int startIndex = (int)s.mKPO.DivergeHStart - 1;
-                                    int endIndex = (int)s.mKPO.DivergeHEnd - 1;
+                                    int startIndex = s.mKPO.DivergeHStart - 1;
+                                    int endIndex = s.mKPO.DivergeHEnd - 1;
                                     var lp = new LinePrimitive();
                                     lp.Point1 = new ChartPosition(new ChartTime(-(barNum - startIndex)),
                                                                     s.BarsDateIndex[startIndex].KXPO);
@@ -328,8 +328,8 @@ namespace QuataNix
                                 // replaces the NegD value in output 3.
                                 if (s.mKPO.PosD && !s.mKPO.IsBridging)
                                 {
-                                    int startIndex = (int)s.mKPO.DivergeHStart - 1;
-                                    int endIndex = (int)s.mKPO.DivergeHEnd - 1;
+                                    int startIndex = s.mKPO.DivergeHStart - 1;
+                                    int endIndex = s.mKPO.DivergeHEnd - 1;
                                     var lp = new LinePrimitive();
                                     lp.Point1 = new ChartPosition(new ChartTime(-(barNum - startIndex)),
                                                                     s.BarsDateIndex[startIndex].KXPO);
@@ -367,7 +367,7 @@ namespace QuataNix
             io_outputs[4] = KPOHistoPeaks;
             // Turning DrawPrimatives off removes every marker after the calculation. The five
             // output values are still reported.
-            if (!drawPrimatives)
+            if (!drawPrimitives)
                 io_primitives.Clear();
         }
 
@@ -409,7 +409,7 @@ namespace QuataNix
         private class State : IDeepCloneable
         {
             public List<KPODrawObjects> BarsDateIndex = new List<KPODrawObjects>();
-            public DalraTra.KPO mKPO;
+            public KPO mKPO;
             public object DeepClone()
             {
                 // The new State refers to the same list and engine objects as this one.
