@@ -4,13 +4,13 @@ namespace CyreLio
     {
         public int barnumber;
         public double price;
-        public bool KeeSwing;
+        public bool KeySwing;
         public KeesSwing(double Price ,int BarNumber)
         {
             barnumber = BarNumber;
             price = Price;
-            // Every new swing starts unconfirmed; callers must set KeeSwing explicitly.
-            KeeSwing = false;
+            // Every new swing starts as no key swing; callers must set KeySwing explicitly.
+            KeySwing = false;
         }
     }
 }

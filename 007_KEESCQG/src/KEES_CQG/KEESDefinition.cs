@@ -1,3 +1,4 @@
+using CQG.Operators;
 using System.Drawing;
 
 namespace KEES_CQG
@@ -6,21 +7,21 @@ namespace KEES_CQG
 	/// Factory the platform calls to build the study definition; each Create call builds a new
 	/// definition.
 	/// </summary>
-	public class KEESDefinition : CQG.Operators.IStudyDefinitionFactory
+	public class KEESDefinition : IStudyDefinitionFactory
 	{
-		public CQG.Operators.StudyDefinition Create()
+		public StudyDefinition Create()
 		{
-			CQG.Operators.StudyDefinition studyDefinition;
-			studyDefinition = CQG.Operators.StudyDefinition.CreateStudyDefinition("Brivovik KEES", "CyreLio", "Brivovik StatWare");
+			StudyDefinition studyDefinition;
+			studyDefinition = StudyDefinition.CreateStudyDefinition("Brivovik KEES", "CyreLio", "Brivovik StatWare");
 			studyDefinition.Overlayed = true;
 
-			CQG.Operators.StudyOutputDefinition CyreLio =
+			StudyOutputDefinition CyreLio =
 				studyDefinition.Outputs.Add("CyreLio", "KEES(Open(Input), High(Input), Low(Input), Close(Input), Month(Input), Day(Input), Year(Input), Hour(Input), Minute(Input), Mid(Input), ATR(Input, Sim, 10), TimeOf(Input), OutsideReversal, OutsideSame, Dots, Length, Multiplier, DrawPrimatives)");
-			CQG.Operators.IStudyCurveDefinition KEESCurve = studyDefinition.Curves.Add("KEESCurve", CyreLio);
+			IStudyCurveDefinition KEESCurve = studyDefinition.Curves.Add("KEESCurve", CyreLio);
 
-			studyDefinition.Layout["Display", "", "Color"] = KEESCurve.AddColorParameter(System.Drawing.Color.Black, 0);
+			studyDefinition.Layout["Display", "", "Color"] = KEESCurve.AddColorParameter(Color.Black, 0);
 			studyDefinition.Layout["Display", "", "Weight"] = KEESCurve.AddWeightParameter(0.7D);
-			studyDefinition.Layout["Display", "", "Display"] = KEESCurve.AddCurveTypeParameter(CQG.Operators.CurveType.ctMergedBarStrip, null);
+			studyDefinition.Layout["Display", "", "Display"] = KEESCurve.AddCurveTypeParameter(CurveType.ctMergedBarStrip, null);
 
 			studyDefinition.Layout["", "OutsideReversal"] = studyDefinition.Parameters.AddCheck("OutsideReversal", true);
 			studyDefinition.Layout["", "OutsideSame"] = studyDefinition.Parameters.AddCheck("OutsideSame", true);
@@ -32,7 +33,7 @@ namespace KEES_CQG
 			studyDefinition.Layout["", "DrawPrimatives"] = studyDefinition.Parameters.AddCheck("DrawPrimatives", true);
 			// Enablement masks are passed through unexplained; changing them changes which
 			// instrument and chart types can load the study.
-			studyDefinition.Enablement = new CQG.Operators.StudyDefinition.StudyEnablement(17, 34);
+			studyDefinition.Enablement = new StudyDefinition.StudyEnablement(17, 34);
 			return studyDefinition;
 		}
 	}

@@ -25,8 +25,8 @@ namespace KEES_CQG
             public List<KeesSwing> HighKeySwings = new List<KeesSwing>();
             public List<KeesSwing> LowKeySwings = new List<KeesSwing>();
 
-            public CyreLio.KEES mKEES;
-            public BrivovikSwing.KSW mKSW;
+            public KEES mKEES;
+            public KSW mKSW;
             public object DeepClone()
             {
                 // Shallow copy: the clone shares the same lists and model objects, so later bars
@@ -75,7 +75,7 @@ namespace KEES_CQG
         int length;
         int multiplier;
 
-        bool drawPrimatives;
+        bool drawPrimitives;
 
         int barNum;
         int prevBarNum;
@@ -260,26 +260,26 @@ namespace KEES_CQG
         public Int32 Initialize(IDictionary<string, string> i_params, IBarsRebuilder i_barsRebuilder)
         {
             var success = true;
-            var tmp = 0;
+            var checkValue = 0;
             // The indexer throws KeyNotFoundException if the key is absent from i_params, before
             // TryParse runs.
-            success = int.TryParse(i_params["OutsideReversal"], out tmp);
+            success = int.TryParse(i_params["OutsideReversal"], out checkValue);
             if (!success)
                 throw new Exception("OutsideReversal Period cannot be parsed");
-            outsideReversal = (tmp == 1);
+            outsideReversal = (checkValue == 1);
 
 
-            tmp = 0;
-            success = int.TryParse(i_params["OutsideSame"], out tmp);
+            checkValue = 0;
+            success = int.TryParse(i_params["OutsideSame"], out checkValue);
             if (!success)
                 throw new Exception("OutsideSame Period cannot be parsed");
-            outsideSame = (tmp == 1);
+            outsideSame = (checkValue == 1);
 
-            tmp = 0;
-            success = int.TryParse(i_params["Dots"], out tmp);
+            checkValue = 0;
+            success = int.TryParse(i_params["Dots"], out checkValue);
             if (!success)
                 throw new Exception("Dots cannot be parsed");
-            dots = (tmp == 1);
+            dots = (checkValue == 1);
 
             // Length and Multiplier are passed through to the KEES model unchanged. No range check
             // is done here.
@@ -291,11 +291,11 @@ namespace KEES_CQG
             if (!success)
                 throw new Exception("Multiplier cannot be parsed");
 
-            tmp = 0;
-            success = int.TryParse(i_params["DrawPrimatives"], out tmp);
+            checkValue = 0;
+            success = int.TryParse(i_params["DrawPrimatives"], out checkValue);
             if (!success)
                 throw new Exception("Draw Primatives cannot be parsed");
-            drawPrimatives = (tmp == 1);
+            drawPrimitives = (checkValue == 1);
 
             barNum = 0;
             // prevBarNum is -1 so that the first live bar passes the barNum >= prevBarNum test. It
@@ -343,8 +343,8 @@ namespace KEES_CQG
 
             // These start at 0 on every call and are only written by runKEES when an entry or
             // status fires. So outputs 1 and 2 are 0 on bars with no signal.
-            double highestBrivovikSwingLow = 0;
-            double lowestBrivovikSwingHigh = 0;
+            double keesEntry = 0;
+            double keesStatus = 0;
             // either calculate and pass back the state or go get the state from the input.
             if (state == null)
             {
@@ -356,7 +356,7 @@ namespace KEES_CQG
                 state.HighKeySwings = new List<KeesSwing>();
                 state.LowKeySwings = new List<KeesSwing>();
                 // initialize state here
-                state.mKEES = new CyreLio.KEES(PivotSize,
+                state.mKEES = new KEES(PivotSize,
                         length,
                         multiplier,
                         FXRule, r3rdClass, PullBackPeaks,
@@ -368,7 +368,7 @@ namespace KEES_CQG
                         outsideReversal,
                         outsideSame
                         );
-                state.mKSW = new BrivovikSwing.KSW(1, useInsides);
+                state.mKSW = new KSW(PivotSize, useInsides);
                 state.BarsDateIndex = new List<KEESDrawObjects>();
 
                 prevBarNum = 0;
@@ -419,31 +419,31 @@ namespace KEES_CQG
                     {
                         // StartBar, Start2Bar and Start3Bar are offsets back from the current bar,
                         // so each subtraction gives the absolute bar index of the swing.
-                        if (state.mKSW.peakCode == 1) StoreLowSwing(barNum - (int)state.mKSW.StartBar, state);
-                        else if (state.mKSW.peakCode == -1) StoreHighSwing(barNum - (int)state.mKSW.StartBar, state);
+                        if (state.mKSW.peakCode == 1) StoreLowSwing(barNum - state.mKSW.StartBar, state);
+                        else if (state.mKSW.peakCode == -1) StoreHighSwing(barNum - state.mKSW.StartBar, state);
                         else if (state.mKSW.peakCode == -2)
                         {
                             // For two- and three-swing codes, the oldest swing is stored first, so
                             // both lists stay in bar order.
-                            StoreLowSwing(barNum - (int)state.mKSW.Start2Bar, state);
-                            StoreHighSwing(barNum - (int)state.mKSW.StartBar, state);
+                            StoreLowSwing(barNum - state.mKSW.Start2Bar, state);
+                            StoreHighSwing(barNum - state.mKSW.StartBar, state);
                         }
                         else if (state.mKSW.peakCode == 2)
                         {
-                            StoreHighSwing(barNum - (int)state.mKSW.Start2Bar, state);
-                            StoreLowSwing(barNum - (int)state.mKSW.StartBar, state);
+                            StoreHighSwing(barNum - state.mKSW.Start2Bar, state);
+                            StoreLowSwing(barNum - state.mKSW.StartBar, state);
                         }
                         else if (state.mKSW.peakCode == 3)
                         {
-                            StoreHighSwing(barNum - (int)state.mKSW.Start3Bar, state);
-                            StoreLowSwing(barNum - (int)state.mKSW.Start2Bar, state);
-                            StoreHighSwing(barNum - (int)state.mKSW.StartBar, state);
+                            StoreHighSwing(barNum - state.mKSW.Start3Bar, state);
+                            StoreLowSwing(barNum - state.mKSW.Start2Bar, state);
+                            StoreHighSwing(barNum - state.mKSW.StartBar, state);
                         }
                         else if (state.mKSW.peakCode == -3)
                         {
-                            StoreLowSwing(barNum - (int)state.mKSW.Start3Bar, state);
-                            StoreHighSwing(barNum - (int)state.mKSW.Start2Bar, state);
-                            StoreLowSwing(barNum - (int)state.mKSW.StartBar, state);
+                            StoreLowSwing(barNum - state.mKSW.Start3Bar, state);
+                            StoreHighSwing(barNum - state.mKSW.Start2Bar, state);
+                            StoreLowSwing(barNum - state.mKSW.StartBar, state);
                         }
 
                     }
@@ -453,7 +453,7 @@ namespace KEES_CQG
                     {
                         if (state.mKEES.kees(barNum + 1, 2, true))
                         {
-                            runKEES(barNum, state, io_primitives, ref highestBrivovikSwingLow, ref lowestBrivovikSwingHigh);
+                            runKEES(barNum, state, io_primitives, ref keesEntry, ref keesStatus);
                             // During the historical rebuild, drawings from the first 42 bars are
                             // discarded. Clearing removes everything added so far, not only this
                             // bar's drawings.
@@ -514,29 +514,29 @@ namespace KEES_CQG
                     // BrivovikSwing calc:
                     if (state.mKSW.runBrivovikSwing(barNum))
                     {
-                        if (state.mKSW.peakCode == 1) StoreLowSwing(barNum - (int)state.mKSW.StartBar, state);
-                        else if (state.mKSW.peakCode == -1) StoreHighSwing(barNum - (int)state.mKSW.StartBar, state);
+                        if (state.mKSW.peakCode == 1) StoreLowSwing(barNum - state.mKSW.StartBar, state);
+                        else if (state.mKSW.peakCode == -1) StoreHighSwing(barNum - state.mKSW.StartBar, state);
                         else if (state.mKSW.peakCode == -2)
                         {
-                            StoreLowSwing(barNum - (int)state.mKSW.Start2Bar, state);
-                            StoreHighSwing(barNum - (int)state.mKSW.StartBar, state);
+                            StoreLowSwing(barNum - state.mKSW.Start2Bar, state);
+                            StoreHighSwing(barNum - state.mKSW.StartBar, state);
                         }
                         else if (state.mKSW.peakCode == 2)
                         {
-                            StoreHighSwing(barNum - (int)state.mKSW.Start2Bar, state);
-                            StoreLowSwing(barNum - (int)state.mKSW.StartBar, state);
+                            StoreHighSwing(barNum - state.mKSW.Start2Bar, state);
+                            StoreLowSwing(barNum - state.mKSW.StartBar, state);
                         }
                         else if (state.mKSW.peakCode == 3)
                         {
-                            StoreHighSwing(barNum - (int)state.mKSW.Start3Bar, state);
-                            StoreLowSwing(barNum - (int)state.mKSW.Start2Bar, state);
-                            StoreHighSwing(barNum - (int)state.mKSW.StartBar, state);
+                            StoreHighSwing(barNum - state.mKSW.Start3Bar, state);
+                            StoreLowSwing(barNum - state.mKSW.Start2Bar, state);
+                            StoreHighSwing(barNum - state.mKSW.StartBar, state);
                         }
                         else if (state.mKSW.peakCode == -3)
                         {
-                            StoreLowSwing(barNum - (int)state.mKSW.Start3Bar, state);
-                            StoreHighSwing(barNum - (int)state.mKSW.Start2Bar, state);
-                            StoreLowSwing(barNum - (int)state.mKSW.StartBar, state);
+                            StoreLowSwing(barNum - state.mKSW.Start3Bar, state);
+                            StoreHighSwing(barNum - state.mKSW.Start2Bar, state);
+                            StoreLowSwing(barNum - state.mKSW.StartBar, state);
                         }
 
                     }
@@ -545,7 +545,7 @@ namespace KEES_CQG
                     {
                         if (state.mKEES.kees(barNum + 1, 2, true))
                         {
-                            runKEES(barNum, state, io_primitives, ref highestBrivovikSwingLow, ref lowestBrivovikSwingHigh);
+                            runKEES(barNum, state, io_primitives, ref keesEntry, ref keesStatus);
                         }
                     }
                     // Stored on the instance, not in State, so a cloned state does not carry it.
@@ -556,16 +556,16 @@ namespace KEES_CQG
 
             // When drawing is off, primitives are still built but then thrown away. Numeric
             // outputs are unaffected.
-            if (!drawPrimatives)
+            if (!drawPrimitives)
             {
                 io_primitives.Clear();
             }
 
 
             // Output 0 is never written here. Outputs 1 and 2 carry the entry code and status
-            // code, not swing prices, despite the variable names.
-            io_outputs[1] = highestBrivovikSwingLow;
-            io_outputs[2] = lowestBrivovikSwingHigh;
+            // code.
+            io_outputs[1] = keesEntry;
+            io_outputs[2] = keesStatus;
         }
 
         /// <summary>
@@ -587,7 +587,7 @@ namespace KEES_CQG
                     // swing. This keeps equal-price swings on different bars but skips a repeat of
                     // the same swing.
                     if (state.LowKeySwings[state.LowKeySwings.Count - 1].price != state.LowSwings[low].price || 
-                        state.LowKeySwings[state.LowKeySwings.Count - 1].barnumber != state.LowSwings[low].barnumber)// This allows different swings tha tare equal in price, and no duplicates
+                        state.LowKeySwings[state.LowKeySwings.Count - 1].barnumber != state.LowSwings[low].barnumber)// This allows different swings that are equal in price, and no duplicates
                     {
                         state.LowKeySwings.Add(state.LowSwings[low]);
                     }
@@ -658,7 +658,7 @@ namespace KEES_CQG
                 if (state.HighKeySwings.Count > 0)
                 {
                     if (state.HighKeySwings[state.HighKeySwings.Count - 1].price != state.HighSwings[high].price ||
-                        state.HighKeySwings[state.HighKeySwings.Count - 1].barnumber != state.HighSwings[high].barnumber)// This allows different swings tha tare equal in price, and no duplicates
+                        state.HighKeySwings[state.HighKeySwings.Count - 1].barnumber != state.HighSwings[high].barnumber)// This allows different swings that are equal in price, and no duplicates
                     {
                         state.HighKeySwings.Add(state.HighSwings[high]);
                     }
