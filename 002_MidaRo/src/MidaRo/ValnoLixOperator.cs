@@ -42,7 +42,6 @@ namespace MidaRo
 		private Boolean drawPrimitives;
 
 		private bool peakPivotInsides = false;
-		private double MinMomValue = 15;
 		private Boolean considerInsides = true;
 		private Boolean useOutsideRule = true;
 		int bridgePeaks;

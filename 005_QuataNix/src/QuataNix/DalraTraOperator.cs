@@ -36,7 +36,6 @@ namespace QuataNix
         private bool useOutsideRule = true;
         private bool UseBridgeRules = true;
         private int bridgePeaks = 0;
-        private double temp_minHistoValue = 0;
         private IBarsRebuilder _barsRebuilder;
         public DalraTraOperator()
         {
