@@ -164,7 +164,7 @@ namespace MidaRo
 					numBars,
 					(float)slopeFilter,
 					sensitivity,
-					(float)(lineOfSight * 100),
+					lineOfSight * 100,
 					(float)peakStdDev,
 					(float)peakFixed,
 					bridgeFilter,
