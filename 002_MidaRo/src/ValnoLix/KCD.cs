@@ -57,12 +57,7 @@ namespace ValnoLix
             {
                 return false;
             }
-            for (int b = Math.Max(lastComputed + 1, shortCycle + 1); b < barNum; b++)
-            {
-                compute(b - 1);
-            }
-            compute(barNum - 1);
-            lastComputed = Math.Max(lastComputed, barNum);
+            lastComputed = KPO.computeUpTo(barNum, lastComputed, shortCycle, compute);
             return true;
         }
 

@@ -63,13 +63,22 @@ namespace DalraTra
             {
                 return false;
             }
+            lastComputed = computeUpTo(barNum, lastComputed, shortCycle, compute);
+            return true;
+        }
+
+        /// <summary>
+        /// Computes (by 0-based index) each bar past ShortCycle and lastComputed that comes before
+        /// barNum, then barNum itself; returns the new last computed bar number.
+        /// </summary>
+        internal static int computeUpTo(int barNum, int lastComputed, int shortCycle, Action<int> compute)
+        {
             for (int b = Math.Max(lastComputed + 1, shortCycle + 1); b < barNum; b++)
             {
                 compute(b - 1);
             }
             compute(barNum - 1);
-            lastComputed = Math.Max(lastComputed, barNum);
-            return true;
+            return Math.Max(lastComputed, barNum);
         }
 
         private void compute(int b)
